@@ -1,0 +1,9 @@
+/*
+ * Named easing curves, from Linear through to Overshoot.
+ */
+namespace DradeBex;
+
+internal enum Ease
+{
+    Linear, OutCubic, InCubic, OutBack, InOutSine, Smooth, Overshoot
+}

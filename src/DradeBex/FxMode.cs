@@ -1,0 +1,9 @@
+/*
+ * Three effect levels: full, reduced or off.
+ */
+namespace DradeBex;
+
+internal enum FxMode
+{
+    Full, Reduced, Off
+}
