@@ -10,6 +10,8 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
 
+namespace CalvoTec;
+
 // Optional bridge to BaconRPG, driven entirely through its public BaconRPG.RpgApi;
 // safe when absent.
 internal static class RpgLink

@@ -16,7 +16,7 @@ namespace CalvoTec
 {
     // Everything about the cards themselves: the five rarities and colors, the eight
     // tiers, the pool behind each one, and how a reward card's bonus gets rolled.
-    static class Cards
+    static partial class Cards
     {
         /// <summary>
         /// These values index every per-rarity array below, and RollRarity returns Legendary for

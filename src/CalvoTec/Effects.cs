@@ -15,7 +15,7 @@ namespace CalvoTec
 {
     // -- The roguelite layer: rewards, mysteries and the effects on the run -- //
 
-    static class Effects
+    static partial class Effects
     {
         // Hazard pay: crowd pay for dangerous work. Each stack adds this much bonus XP, per tier.
         const int HazardFull = 50;

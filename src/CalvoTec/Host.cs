@@ -29,7 +29,7 @@ namespace CalvoTec
         /// </summary>
         internal static float VoteLength(int step)
         {
-            return step == 2 ? MysteryVoteSeconds : VoteSeconds;
+            return step == 2 ? Settings.MysteryVoteSeconds : Settings.RewardVoteSeconds;
         }
 
         internal static bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
@@ -49,6 +49,7 @@ namespace CalvoTec
             // Challenge files never load or save cards; they always start a fresh run.
             RunState run = Challenge ? new RunState() : Load();
             run.Hover = -1;
+            GiveStartingRerolls(run);
             // Reopens a vote left open in the save, with a 7 second grace.
             if (run.Step != 0)
                 StartVote(run, 7f);
@@ -83,6 +84,34 @@ namespace CalvoTec
             string kind = step == 3 ? "deadline" : step == 1 ? "reward" : "mystery";
             Plugin.Log.LogInfo("Cards: dealt " + kind + " cards: " + Describe(run.Offers));
             Changed();
+        }
+
+        /// <summary>
+        /// Spends one reroll on the reward step and deals a fresh hand in place of the open one.
+        /// </summary>
+        internal static void Reroll()
+        {
+            RunState run = Client.Run;
+            if (!IsHost || run.Step != 1 || run.Rerolls <= 0)
+                return;
+            run.Rerolls--;
+            run.Offers = Cards.DealRewards(run, Dice);
+            run.Hover = -1;
+            run.Picked = -1;
+            run.PickedStep = 0;
+            run.Dealt++;
+            StartVote(run, 7f);
+            Plugin.Log.LogInfo("Cards: rerolled the reward cards (" + run.Rerolls + " left): " + Describe(run.Offers));
+            Changed();
+        }
+
+        // A run gets the starting rerolls once; RerollsInit keeps a reload from adding them again.
+        private static void GiveStartingRerolls(RunState run)
+        {
+            if (run.RerollsInit != 0)
+                return;
+            run.Rerolls += Settings.StartingRerolls;
+            run.RerollsInit = 1;
         }
 
         internal static void SetHover(int index)
@@ -262,8 +291,10 @@ namespace CalvoTec
             if (!IsHost)
                 return;
             Client.Run = new RunState();
+            GiveStartingRerolls(Client.Run);
             Plugin.Log.LogInfo("Run: fired, so the cards start over");
             Changed();
+            CardsApi.RaiseRunReset();
         }
 
         [HarmonyPostfix]

@@ -45,7 +45,7 @@ internal static class LllLink {
     static void PatchLll(Harmony harmony) {
         // Interiors' Harmony attributes are applied only here, so the interior changes happen only
         // when LethalLevelLoader is present.
-        harmony.PatchAll(typeof(Interiors));
+        harmony.CreateClassProcessor(typeof(Interiors)).Patch();
 
         // Not publicly callable, so found by its literal name; a rename in LethalLevelLoader
         // leaves it unpatched.

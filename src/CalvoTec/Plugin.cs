@@ -43,7 +43,7 @@ namespace CalvoTec
             foreach (var t in new[] { typeof(Host), typeof(Client), typeof(Store), typeof(Gates),
                                        typeof(Moons), typeof(Hud), typeof(Bailout), typeof(PlayerEffects) })
             {
-                try { harmony.PatchAll(t); }
+                try { harmony.CreateClassProcessor(t).Patch(); }
                 catch (Exception e) { Log.LogWarning($"{t.Name} failed: {e}"); }
             }
             // These registrations run after the attribute patches and share the same Harmony

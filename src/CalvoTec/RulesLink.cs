@@ -80,17 +80,18 @@ internal static class RulesLink
         {
             // Applies the attribute-driven patches in the nested class. The spawn-rate patches
             // below are attached by hand because their targets are looked up by name.
-            harmony.PatchAll(typeof(StandalonePatches));
-            // Attached at the lowest priority so it runs after other postfixes on the same method.
-            // The finalizer restores the curves that this postfix replaced.
-            var postfix = new HarmonyMethod(typeof(RulesLink), nameof(ScaleSpawnRate)) { priority = Priority.Last };
+            harmony.CreateClassProcessor(typeof(StandalonePatches)).Patch();
+            // Attached at the lowest priority so it runs after other prefixes on the same method,
+            // and the curves stay scaled for the duration of the patched method. The finalizer
+            // restores the curves that this prefix replaced.
+            var prefix = new HarmonyMethod(typeof(RulesLink), nameof(ScaleSpawnRate)) { priority = Priority.Last };
             var finalizer = new HarmonyMethod(typeof(RulesLink), nameof(RestoreSpawnRate));
             foreach (var name in SpawnRateMethods)
             {
                 // AccessTools.Method returns null for a name that RoundManager does not declare,
                 // and that method is skipped instead of failing the loop.
                 var original = AccessTools.Method(typeof(RoundManager), name);
-                if (original != null) harmony.Patch(original, postfix: postfix, finalizer: finalizer);
+                if (original != null) harmony.Patch(original, prefix: prefix, finalizer: finalizer);
             }
             // Reached only if every patch call above succeeded. An exception anywhere skips this
             // line and logs the whole exception instead.

@@ -166,8 +166,8 @@ internal static class Settings
         Sfx.Volume = Mathf.Clamp(_volume.Value, 0, 100) / 100f;
         ParseWeights();
         Moons.InvalidateCache();
-        // Only the host reapplies the gates, and the gate state is saved.
-        if (Host.IsHost) Gates.Apply(persist: true);
+        // Only the host reapplies the gates, after a fresh sweep of the enemy types.
+        if (Host.IsHost) Gates.Apply(look: true);
     }
 
     private static void ParseWeights()

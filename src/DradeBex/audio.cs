@@ -169,6 +169,16 @@ internal static class Sfx
                 return hud ? hud.increaseXPSFX : null;
             case Cue.LevelDown:
                 return hud ? hud.levelDecreaseSFX : null;
+            case Cue.Flip:
+                return hud ? hud.scanSFX : null;
+            case Cue.Reveal:
+                return hud ? hud.globalNotificationSFX : null;
+            case Cue.Chime:
+                return hud ? hud.increaseXPSFX : null;
+            case Cue.Jackpot:
+                return hud ? hud.levelIncreaseSFX : null;
+            case Cue.Sting:
+                return hud ? First(hud.warningSFX) : null;
             case Cue.Alert:
                 return start ? start.HUDSystemAlertSFX : null;
             case Cue.Deny:
@@ -258,7 +268,7 @@ internal static class Sfx
 
     internal static void Hover(float volume = 0.3f, float pitch = 1f)
     {
-        if (!HoverSounds || Fx.Mode != FxMode.On)
+        if (!HoverSounds || Fx.Mode == FxMode.Off)
             return;
         Play(Cue.Select, volume, pitch);
     }
