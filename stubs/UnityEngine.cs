@@ -107,13 +107,16 @@ namespace UnityEngine
                 if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
         }
 
+        private Transform _transform;
+
         private void Attach(Component component)
         {
             component.Owner = this;
             Components.Add(component);
+            _transform ??= component as Transform;
         }
 
-        public Transform transform => (Transform)Components[0];
+        public Transform transform => _transform;
         public bool activeSelf => _active;
         public bool activeInHierarchy => !IsGone && _active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         internal override bool InScene => activeInHierarchy;
@@ -124,7 +127,12 @@ namespace UnityEngine
             bool was = activeInHierarchy;
             _active = value;
             if (was && !activeInHierarchy) Notify("OnDisable");
-            else if (!was && activeInHierarchy) Notify("OnEnable");
+            else if (!was && activeInHierarchy)
+            {
+                foreach (var behaviour in GetComponentsInChildren<MonoBehaviour>(false))
+                    if (!behaviour.Awoken) behaviour.Wake();
+                Notify("OnEnable");
+            }
         }
 
         private void Notify(string message)
@@ -142,7 +150,7 @@ namespace UnityEngine
             Attach(component);
             if (component is MonoBehaviour behaviour && activeInHierarchy)
             {
-                behaviour.Message("Awake");
+                behaviour.Wake();
                 behaviour.Message("OnEnable");
             }
             return component;
@@ -171,6 +179,7 @@ namespace UnityEngine
             if (activeInHierarchy) Notify("OnDisable");
             foreach (var child in transform.Children.ToList()) child.gameObject.DestroyNow();
             transform.SetParent(null, false);
+            Destroyed = true;
             foreach (var component in Components.ToList()) component.DestroyNow();
             base.DestroyNow();
         }
@@ -231,7 +240,13 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool Started;
+        internal bool Started, Awoken;
+
+        internal void Wake()
+        {
+            Awoken = true;
+            Message("Awake");
+        }
         internal bool Running => !IsGone && enabled && Owner.activeInHierarchy;
 
         internal void Message(string name)

@@ -82,8 +82,8 @@ namespace CalvoTec
             QuickMenuManager menu = player.quickMenuManager;
             bool menuOpen = menu != null && menu.isMenuOpen;
             // Open only on the main buttons page, so the panel hides while a settings page is
-            // showing.
-            bool panelOpen = menuOpen && menu.menuContainer != null && menu.menuContainer.activeInHierarchy && menu.mainButtonsPanel != null && menu.mainButtonsPanel.activeSelf;
+            // showing, and only while its Interface setting is on.
+            bool panelOpen = Settings.ShowEscapePanel && menuOpen && menu.menuContainer != null && menu.menuContainer.activeInHierarchy && menu.mainButtonsPanel != null && menu.mainButtonsPanel.activeSelf;
             if (panelOpen != _panelOpen)
             {
                 Toggle(panelOpen, menu);
@@ -116,7 +116,7 @@ namespace CalvoTec
                     PanelSeen.Add(line.Text);
                 }
             }
-            bool show = visible && lines.Count > 0;
+            bool show = Settings.ShowShipHud && visible && lines.Count > 0;
             _list.gameObject.SetActive(show);
             if (show)
             {
