@@ -81,14 +81,14 @@ namespace Example
         public static GameHost Start(IEnumerable<string> companions, bool client = false)
         {
             Engine.Clear();
-            new Harmony(CalvoTec.Plugin.Guid).UnpatchAll(CalvoTec.Plugin.Guid);
+            new Harmony("calvotec").UnpatchAll("calvotec");
             Chainloader.PluginInfos.Clear();
             foreach (var guid in companions)
                 Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, Companions.TryGetValue(guid, out var name) ? name : guid, "1.0.0") };
             var host = new GameHost();
             host.Install();
             host.Plugin = Add<Plugin>("BepInEx_Manager");
-            Chainloader.PluginInfos[CalvoTec.Plugin.Guid] = host.Plugin.Info;
+            Chainloader.PluginInfos[host.Plugin.Info.Metadata.GUID] = host.Plugin.Info;
             host.BuildShip(client);
             return host;
         }
@@ -341,7 +341,7 @@ namespace Example
             Flashlight.isBeingUsed = false;
             var text = new StringBuilder();
             text.AppendLine($"Landed on {level.PlanetName} ({level.currentWeather}).");
-            text.AppendLine($"  scrap: {Rounds.scrapSpawned} items (amount x{Rounds.scrapAmountMultiplier:0.00} read as {Rounds.scrapSpawned}, value x{Rounds.scrapValueUsed:0.00})");
+            text.AppendLine($"  scrap: {Rounds.scrapSpawned} items, value x{Rounds.scrapValueUsed:0.00}");
             text.AppendLine($"  monster power: inside {Rounds.currentMaxInsidePower:0.#}, outside {Rounds.currentMaxOutsidePower:0.#}");
             text.AppendLine($"  spawn chances: inside {Rounds.insideSpawnChance:0.00}, outside {Rounds.outsideSpawnChance:0.00}, daytime {Rounds.daytimeSpawnChance:0.00}");
             text.AppendLine("  traps: " + string.Join(", ", Rounds.mapObjectsSpawned.Select(pair => $"{pair.Key} {pair.Value}")));
@@ -358,6 +358,10 @@ namespace Example
             Terminal.SetItemSales();
             return text.ToString();
         }
+
+        /// <summary>The choices BaconGameRules shows on the save's Game Rules card, with this file's values.</summary>
+        public string GameRules() => string.Concat(RulesApi.Choices.Select(choice =>
+            $"Game Rules: {choice.Heading} / {choice.Label}: {string.Join(" | ", choice.Options)} (file 1: {choice.Options.ElementAtOrDefault(choice.Entry(0).Value) ?? choice.Entry(0).Value.ToString()})\n"));
 
         /// <summary>Every text on an active canvas, as the player sees it, and the last tip.</summary>
         public string Screen()

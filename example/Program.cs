@@ -14,6 +14,7 @@ namespace Example
         public static void Main(string[] args)
         {
             var host = GameHost.Start(args);
+            Console.Write(host.GameRules());
             string line;
             while ((line = Console.ReadLine()) != null)
             {
