@@ -29,5 +29,21 @@ namespace CalvoTec.Tests
         internal static string[] Log() { lock (ManualLogSource.Written) return ManualLogSource.Written.ToArray(); }
 
         internal static bool Logged(string part) => Log().Any(line => line.Contains(part));
+
+        /// <summary>Sets a config entry as a player editing it in game would.</summary>
+        internal static void Set<T>(GameHost ship, string section, string key, T value)
+        {
+            Assert.True(ship.Plugin.Config.TryGetEntry(section, key, out BepInEx.Configuration.ConfigEntry<T> entry), key);
+            entry.Value = value;
+        }
+
+        internal static void Stack(string id, int count) => Client.Run.Debuffs.Add(new Stack { Id = id, Count = count });
+
+        /// <summary>Meets the quota and waits until the reward screen has dealt and flipped its cards.</summary>
+        internal static void DealAndShow(GameHost ship)
+        {
+            ship.QuotaMet();
+            ship.Frames(12f);
+        }
     }
 }
