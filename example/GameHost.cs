@@ -120,7 +120,6 @@ namespace Example
                 MoreShipUpgrades.API.UpgradeApi.Nodes.Add(new MoreShipUpgrades.UI.TerminalNodes.CustomTerminalNode { Name = "Better Scanner", OriginalName = "Better Scanner", MaxUpgrade = 2 });
             }
             if (Installed("x753.Mimics")) Add<Mimics.MimicNetworker>("MimicNetworker");
-            LethalLib.Modules.Items.ShopItems.Clear();
             RulesApi.Factors.Clear();
             RulesApi.Choices.Clear();
             BaconRPG.RpgApi.Lines.Clear();
