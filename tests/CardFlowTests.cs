@@ -298,6 +298,7 @@ namespace CalvoTec.Tests
         [Fact]
         public void ABrokenFrameIsReportedAndTheClientKeepsItsRun()
         {
+            Ship.Fresh();
             var client = GameHost.Start(new string[0], client: true);
             var run = Client.Run;
             using var writer = new FastBufferWriter(64, Unity.Collections.Allocator.Temp);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Logging;
 using Example;
 using Xunit;
@@ -24,6 +25,9 @@ namespace CalvoTec.Tests
             Directory.CreateDirectory(folder);
             Directory.SetCurrentDirectory(folder);
             lock (ManualLogSource.Written) ManualLogSource.Written.Clear();
+            // Other mods' API registrations last as long as the game process; each test is a new one.
+            foreach (var field in typeof(CardsCustom).GetFields(BindingFlags.NonPublic | BindingFlags.Static).Where(f => f.Name.StartsWith("Api")))
+                field.FieldType.GetMethod("Clear").Invoke(field.GetValue(null), null);
         }
 
         internal static string[] Log() { lock (ManualLogSource.Written) return ManualLogSource.Written.ToArray(); }
