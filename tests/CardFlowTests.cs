@@ -39,6 +39,7 @@ namespace CalvoTec.Tests
             Assert.Contains("QUOTA MET", screen);
             Assert.Contains("NEW MOON", screen);
             Assert.Contains("[ REROLL (1) ]", screen);
+            Assert.Contains(UnityEngine.Resources.FindObjectsOfTypeAll<UnityEngine.AudioSource>(), voice => voice.clip != null && voice.clip.name == "Scan");
         }
 
         [Fact]

@@ -132,6 +132,19 @@ namespace CalvoTec.Tests
         }
 
         [Fact]
+        public void HoverSoundsPlayUnlessAnimationsAreOff()
+        {
+            var ship = Ship.Start();
+            bool Playing() => UnityEngine.Resources.FindObjectsOfTypeAll<UnityEngine.AudioSource>().Any(voice => voice.isPlaying && voice.clip == ship.Net.buttonSelectSFX);
+            Ship.Set(ship, "Interface", "Animations", DradeBex.FxMode.Off);
+            DradeBex.Sfx.Hover();
+            Assert.False(Playing());
+            Ship.Set(ship, "Interface", "Animations", DradeBex.FxMode.Reduced);
+            DradeBex.Sfx.Hover();
+            Assert.True(Playing());
+        }
+
+        [Fact]
         public void AFailingTickIsLoggedOnceAndTheOtherTicksGoOn()
         {
             var ship = Ship.Start();
