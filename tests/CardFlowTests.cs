@@ -74,8 +74,7 @@ namespace CalvoTec.Tests
             Assert.Equal(1, Client.Run.PickedStep);
         }
 
-        [Fact]
-        public void CrewVoteTakesTheMostVotesAndEndsEarlyWhenAllHaveVoted()
+        private static GameHost CrewVotesForCardThree()
         {
             var ship = Ship.Start();
             ship.Join(1, "Alice");
@@ -83,6 +82,13 @@ namespace CalvoTec.Tests
             ship.QuotaMet();
             ship.Vote(1, 3);
             ship.Vote(2, 3);
+            return ship;
+        }
+
+        [Fact]
+        public void CrewVoteTakesTheMostVotesAndEndsEarlyWhenAllHaveVoted()
+        {
+            var ship = CrewVotesForCardThree();
             Host.Vote(NetworkManager.ServerClientId, 0);
             Assert.Equal(new[] { "Alice", "Bob", "Host" }, Client.Run.Votes.Select(v => v.Name).OrderBy(n => n));
             ship.Frames(2f);
@@ -109,12 +115,7 @@ namespace CalvoTec.Tests
         [Fact]
         public void LeaversVotesAreDropped()
         {
-            var ship = Ship.Start();
-            ship.Join(1, "Alice");
-            ship.Join(2, "Bob");
-            ship.QuotaMet();
-            ship.Vote(1, 3);
-            ship.Vote(2, 3);
+            var ship = CrewVotesForCardThree();
             ship.Leave(1);
             ship.Leave(2);
             ship.Vote(2, 3);
@@ -195,6 +196,8 @@ namespace CalvoTec.Tests
             var ship = Ship.Start();
             int credits = ship.Terminal.groupCredits;
             ship.Time.profitQuota = 300;
+            float deadline = ship.Time.timeUntilDeadline;
+            Ship.Stack("monsters_d", 1);
             Effects.Reward(Client.Run, new Card
             {
                 Moon = "Rend",
@@ -205,6 +208,8 @@ namespace CalvoTec.Tests
                     new Bonus { Kind = "clearweather", Amount = 2 }, new Bonus { Kind = "rebate", Amount = 15 },
                     new Bonus { Kind = "extra", Amount = 1 }, new Bonus { Kind = "delivery", Amount = 0 },
                     new Bonus { Kind = "shipitem", Target = "unlock:Teleporter" }, new Bonus { Kind = "sale", Amount = 20 },
+                    new Bonus { Kind = "cleanse", Target = "monsters_d" }, new Bonus { Kind = "overtime", Amount = 1 },
+                    new Bonus { Kind = "scrap", Target = "Rend", Amount = 10 }, new Bonus { Kind = "xp", Amount = 20 },
                 },
             });
             var run = Client.Run;
@@ -219,6 +224,10 @@ namespace CalvoTec.Tests
             Assert.True(ship.Terminal.numberOfItemsInDropship > 0);
             Assert.True(ship.Round.unlockablesList.unlockables[0].hasBeenUnlockedByPlayer);
             Assert.Equal(20, Effects.Sale);
+            Assert.Equal(0, run.Count("monsters_d"));
+            Assert.Equal(deadline + ship.Time.totalTime, ship.Time.timeUntilDeadline);
+            Assert.Equal(10, run.ScrapBonus("rend"));
+            Assert.Equal(20, Effects.XpBoost);
         }
 
         [Fact]
