@@ -299,3 +299,40 @@ namespace LCPeeper
         public static void AdvanceHourAndSpawnNewBatchOfEnemiesPatch() => Batches++;
     }
 }
+
+namespace TerminalFormatter.Nodes
+{
+    /// <summary>TerminalFormatter's store page: each item with its price and its sale as " --N%".</summary>
+    public class Store
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string GetNodeText(TerminalNode node, Terminal terminal) =>
+            string.Concat(terminal.buyableItemsList.Select((item, i) =>
+            {
+                int percent = i < terminal.itemSalesPercentages.Length ? terminal.itemSalesPercentages[i] : 100;
+                return $"\n{item.itemName}  ${Mathf.RoundToInt(item.creditsWorth * percent / 100f)}" + (percent < 100 ? $" --{100 - percent}%" : "");
+            }));
+    }
+
+    /// <summary>TerminalFormatter's buy page: the item, its price and the discount line.</summary>
+    public class Buy
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string GetNodeText(TerminalNode node, Terminal terminal)
+        {
+            var item = terminal.buyableItemsList[node.buyItemIndex];
+            int percent = terminal.itemSalesPercentages[node.buyItemIndex];
+            return $"\nBUYING {item.itemName}  ${Mathf.RoundToInt(item.creditsWorth * percent / 100f)}" + (percent < 100 ? $"\nDISCOUNT: -{100 - percent}%" : "");
+        }
+    }
+}
+
+namespace GoodItemScan
+{
+    /// <summary>GoodItemScan's own range check for a scan node.</summary>
+    public static class ScanValidator
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool IsNodeVisible(ScanNodeProperties node, float distance) => distance <= node.maxRange && distance >= node.minRange;
+    }
+}

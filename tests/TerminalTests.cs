@@ -91,6 +91,22 @@ namespace CalvoTec.Tests
         }
 
         [Fact]
+        public void TerminalFormatterPagesGetTheSameLabels()
+        {
+            var ship = Ship.Start();
+            ship.Terminal.itemSalesPercentages = Enumerable.Repeat(80, ship.Terminal.buyableItemsList.Length).ToArray();
+            Store.Reset();
+            var node = UnityEngine.ScriptableObject.CreateInstance<TerminalNode>();
+            node.buyItemIndex = 2;
+            Assert.Contains("--20%", new TerminalFormatter.Nodes.Store().GetNodeText(node, ship.Terminal));
+            Assert.Contains("DISCOUNT: -20%", new TerminalFormatter.Nodes.Buy().GetNodeText(node, ship.Terminal));
+            Ship.Stack("prices", 2);
+            Client.Refresh();
+            Assert.DoesNotContain("--", new TerminalFormatter.Nodes.Store().GetNodeText(node, ship.Terminal));
+            Assert.EndsWith("BUYING Shovel  $29\nMARKUP: +4%", new TerminalFormatter.Nodes.Buy().GetNodeText(node, ship.Terminal));
+        }
+
+        [Fact]
         public void TheBuyingRateBonusStaysWithinTheCompanyRange()
         {
             var ship = Ship.Start();
@@ -135,6 +151,8 @@ namespace CalvoTec.Tests
             Assert.Single(ship.Hud.Scan(new[] { node }, ship.Local));
             Ship.Stack("scanner", 1);
             Assert.Empty(ship.Hud.Scan(new[] { node }, ship.Local));
+            Assert.Equal(80, node.maxRange);
+            Assert.False(GoodItemScan.ScanValidator.IsNodeVisible(node, 70f));
             Assert.Equal(80, node.maxRange);
         }
 
