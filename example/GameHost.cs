@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using BaconGameRules;
@@ -81,14 +82,20 @@ namespace Example
         public static GameHost Start(IEnumerable<string> companions, bool client = false)
         {
             Engine.Clear();
-            new Harmony("calvotec").UnpatchAll("calvotec");
+            var manifest = typeof(Plugin).GetCustomAttribute<BepInPlugin>();
+            new Harmony(manifest.GUID).UnpatchAll(manifest.GUID);
             Chainloader.PluginInfos.Clear();
+            var loader = new BepInEx.Logging.ManualLogSource("BepInEx");
             foreach (var guid in companions)
+            {
                 Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, Companions.TryGetValue(guid, out var name) ? name : guid, "1.0.0") };
+                loader.LogInfo($"Loading [{Chainloader.PluginInfos[guid].Metadata.Name} 1.0.0]");
+            }
             var host = new GameHost();
             host.Install();
+            loader.LogInfo($"Loading [{manifest.Name} {manifest.Version}]");
             host.Plugin = Add<Plugin>("BepInEx_Manager");
-            Chainloader.PluginInfos[host.Plugin.Info.Metadata.GUID] = host.Plugin.Info;
+            Chainloader.PluginInfos[manifest.GUID] = host.Plugin.Info;
             host.BuildShip(client);
             return host;
         }

@@ -103,7 +103,6 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
-        public void LogError(object data) => Log("Error", data);
     }
 }
 
@@ -243,18 +242,6 @@ namespace BepInEx.Configuration
         {
             entry = _entries.OfType<ConfigEntry<T>>().FirstOrDefault(e => e.Section == section && e.Key == key);
             return entry != null;
-        }
-
-        /// <summary>Reads the file again; every entry whose value changed raises SettingChanged.</summary>
-        public void Reload()
-        {
-            ReadFile();
-            foreach (var entry in _entries)
-                if (_read.TryGetValue((entry.Section, entry.Key), out var text))
-                {
-                    try { entry.BoxedValue = entry.Parse(text, entry.BoxedValue?.GetType() ?? typeof(string)); }
-                    catch (Exception) { }
-                }
         }
 
         internal void Changed(ConfigEntryBase entry)

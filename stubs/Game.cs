@@ -199,7 +199,7 @@ public class StartOfRound : NetworkBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnShipLandedMiscEvents() => gameStats.daysSpent += 0;
+    public void OnShipLandedMiscEvents() { }
 
     /// <summary>The ship leaves the moon: a day passes and the next day's weather is rolled.</summary>
     public void ShipHasLeft()

@@ -91,8 +91,6 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
         private bool _active = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -282,7 +280,6 @@ namespace UnityEngine
         public Transform GetChild(int index) => Children[index];
         public Vector3 localScale { get; set; } = Vector3.one;
         public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localPosition { get; set; }
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -382,8 +379,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random _dice = new System.Random(1234);
-        public static void InitState(int seed) => _dice = new System.Random(seed);
+        private static readonly System.Random _dice = new System.Random(1234);
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : _dice.Next(minInclusive, maxExclusive);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)_dice.NextDouble() * (maxInclusive - minInclusive);
         public static float value => (float)_dice.NextDouble();
@@ -561,7 +557,6 @@ namespace UnityEngine
             _pixels = new Color32[width * height];
         }
         public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
-        public Color32 GetPixel32(int x, int y) => _pixels[y * width + x];
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
