@@ -78,6 +78,9 @@ namespace Example
 
         private static T Add<T>(string name) where T : Component => Thing(name).AddComponent<T>();
 
+        /// <summary>A moon's name without its route number: "85 Rend" is "Rend".</summary>
+        private static string Numberless(string planet) => Regex.Replace(planet, @"^[\d\s-]+", "");
+
         /// <summary>Loads the plug-in as BepInEx does with the named companions installed, then the ship.</summary>
         public static GameHost Start(IEnumerable<string> companions, bool client = false)
         {
@@ -220,7 +223,7 @@ namespace Example
                 Hazard("Landmine", typeof(Landmine), 10f), Hazard("TurretContainer", typeof(Turret), 4f), Hazard("SpikeRoofTrapHazard", typeof(SpikeRoofTrap), 3f),
             };
             if (Installed("imabatby.lethallevelloader"))
-                PatchedContent.ExtendedLevels.Add(new ExtendedLevel { SelectableLevel = level, NumberlessPlanetName = Regex.Replace(moon.Name, @"^[\d\s-]+", ""), RoutePrice = moon.Price });
+                PatchedContent.ExtendedLevels.Add(new ExtendedLevel { SelectableLevel = level, NumberlessPlanetName = Numberless(moon.Name), RoutePrice = moon.Price });
             return level;
         }
 
@@ -240,7 +243,7 @@ namespace Example
             route.compatibleNouns = Moons.Select((moon, index) =>
             {
                 var noun = ScriptableObject.CreateInstance<TerminalKeyword>();
-                noun.word = Regex.Replace(moon.Name, @"^[\d\s-]+", "").ToLowerInvariant();
+                noun.word = Numberless(moon.Name).ToLowerInvariant();
                 var node = ScriptableObject.CreateInstance<TerminalNode>();
                 node.buyRerouteToMoon = index;
                 node.itemCost = moon.Price;
@@ -329,11 +332,11 @@ namespace Example
         public string Type(string words)
         {
             Terminal.Submit(words);
-            return Regex.Replace(Terminal.screenText.text, "<[^>]*>", "");
+            return TMP_Text.Untagged(Terminal.screenText.text);
         }
 
         public SelectableLevel Level(string moon) =>
-            Round.levels.FirstOrDefault(level => Regex.Replace(level.PlanetName, @"^[\d\s-]+", "").StartsWith(moon, StringComparison.OrdinalIgnoreCase));
+            Round.levels.FirstOrDefault(level => Numberless(level.PlanetName).StartsWith(moon, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>The ship lands on the moon and the level is generated; what it got is told, then the ship leaves.</summary>
         public string Land(SelectableLevel level)
@@ -376,7 +379,7 @@ namespace Example
             foreach (var canvas in Resources.FindObjectsOfTypeAll<Canvas>().Where(c => c.gameObject.activeInHierarchy))
                 foreach (var label in canvas.gameObject.GetComponentsInChildren<TMP_Text>(false))
                 {
-                    var shown = Regex.Replace(label.text, "<[^>]*>", "").Trim();
+                    var shown = label.Visible.Trim();
                     if (shown.Length > 0 && Seen(label)) text.AppendLine(shown);
                 }
             if (Hud.LastTip != null) text.AppendLine("Tip: " + Hud.LastTip);

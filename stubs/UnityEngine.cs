@@ -133,7 +133,7 @@ namespace UnityEngine
             }
         }
 
-        private void Notify(string message)
+        internal void Notify(string message)
         {
             foreach (var behaviour in GetComponentsInChildren<Behaviour>(true))
                 if (behaviour.enabled && (message == "OnDisable" || behaviour.gameObject.activeInHierarchy))
@@ -287,9 +287,7 @@ namespace UnityEngine
             _parent?.Children.Remove(this);
             _parent = parent;
             parent?.Children.Add(this);
-            if (was && Owner != null && !Owner.activeInHierarchy)
-                foreach (var behaviour in Owner.GetComponentsInChildren<MonoBehaviour>(true))
-                    if (behaviour.enabled) behaviour.Message("OnDisable");
+            if (was && Owner != null && !Owner.activeInHierarchy) Owner.Notify("OnDisable");
         }
 
         public void SetAsFirstSibling()

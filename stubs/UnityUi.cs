@@ -266,7 +266,10 @@ namespace TMPro
         public void SetCharArray(char[] sourceText, int start, int length) => text = new string(sourceText, start, length);
 
         /// <summary>The text as shown: rich-text tags taken out.</summary>
-        public string Visible => System.Text.RegularExpressions.Regex.Replace(text, "<[^>]*>", "");
+        public string Visible => Untagged(text);
+
+        /// <summary>Rich-text tags taken out of a text.</summary>
+        public static string Untagged(string text) => System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]*>", "");
 
         /// <summary>One line per text line, one quad of four vertices per character.</summary>
         public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing)
@@ -294,7 +297,7 @@ namespace TMPro
 
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
-            var lines = System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]*>", "").Split('\n');
+            var lines = Untagged(text).Split('\n');
             float charWidth = fontSize * 0.6f;
             float longest = lines.Max(line => line.Length) * charWidth;
             int rows = width > 0f ? lines.Sum(line => Math.Max(1, (int)Math.Ceiling(line.Length * charWidth / width))) : lines.Length;
