@@ -143,14 +143,16 @@ namespace CalvoTec.Tests
         }
 
         [Fact]
-        public void RerollDealsAFreshHandOnlyWhileARerollIsLeft()
+        public void RerollDealsAFreshHandOfTheSameSizeOnlyWhileARerollIsLeft()
         {
             var ship = HostPicks();
+            Client.Run.ExtraRewards = 1;
             Ship.DealAndShow(ship);
             var first = Client.Run.Offers;
             int dealt = Client.Run.Dealt;
             ship.Key(Key.R);
             Assert.NotSame(first, Client.Run.Offers);
+            Assert.Equal(4, Client.Run.Offers.Count);
             Assert.Equal(0, Client.Run.Rerolls);
             Assert.Equal(dealt + 1, Client.Run.Dealt);
             Assert.True(Ship.Logged("rerolled the reward cards (0 left)"));

@@ -95,6 +95,8 @@ namespace CalvoTec
             if (!IsHost || run.Step != 1 || run.Rerolls <= 0)
                 return;
             run.Rerolls--;
+            // The fresh hand is as big as the open one: owe again the extra picks it held.
+            run.ExtraRewards = run.Offers.Count - Settings.RewardCardCount;
             run.Offers = Cards.DealRewards(run, Dice);
             run.Hover = -1;
             run.Picked = -1;
