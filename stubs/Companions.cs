@@ -302,7 +302,7 @@ namespace LCPeeper
 
 namespace TerminalFormatter.Nodes
 {
-    /// <summary>TerminalFormatter's store page: each item with its price and its sale as " --N%".</summary>
+    /// <summary>TerminalFormatter's store page: each item with its price and " -N%", N being 100 less its percent.</summary>
     public class Store
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -310,7 +310,7 @@ namespace TerminalFormatter.Nodes
             string.Concat(terminal.buyableItemsList.Select((item, i) =>
             {
                 int percent = i < terminal.itemSalesPercentages.Length ? terminal.itemSalesPercentages[i] : 100;
-                return $"\n{item.itemName}  ${Mathf.RoundToInt(item.creditsWorth * percent / 100f)}" + (percent < 100 ? $" --{100 - percent}%" : "");
+                return $"\n{item.itemName}  ${Mathf.RoundToInt(item.creditsWorth * percent / 100f)}" + (percent != 100 ? $" -{100 - percent}%" : "");
             }));
     }
 
@@ -322,7 +322,7 @@ namespace TerminalFormatter.Nodes
         {
             var item = terminal.buyableItemsList[node.buyItemIndex];
             int percent = terminal.itemSalesPercentages[node.buyItemIndex];
-            return $"\nBUYING {item.itemName}  ${Mathf.RoundToInt(item.creditsWorth * percent / 100f)}" + (percent < 100 ? $"\nDISCOUNT: -{100 - percent}%" : "");
+            return $"\nBUYING {item.itemName}  ${Mathf.RoundToInt(item.creditsWorth * percent / 100f)}" + (percent != 100 ? $"\nDISCOUNT: {100 - percent}%" : "");
         }
     }
 }

@@ -627,7 +627,7 @@ public class Terminal : NetworkBehaviour
             {
                 int percent = i < itemSalesPercentages.Length ? itemSalesPercentages[i] : 100;
                 list.Append($"\n* {buyableItemsList[i].itemName}  //  Price: ${Mathf.RoundToInt(buyableItemsList[i].creditsWorth * percent / 100f)}");
-                if (percent < 100) list.Append($"   (-{100 - percent}% OFF!)");
+                if (percent != 100) list.Append($"   ({100 - percent}% OFF!)");
             }
             text = text.Replace("[buyableItemsList]", list.ToString());
         }

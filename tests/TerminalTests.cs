@@ -81,7 +81,9 @@ namespace CalvoTec.Tests
             ship.Terminal.SetItemSales();
             Assert.Equal(rolled.Select(p => UnityEngine.Mathf.RoundToInt(p * 1.2f)), ship.Terminal.itemSalesPercentages);
             var page = ship.Type("store");
-            Assert.DoesNotContain("OFF!", page);
+            Assert.Contains("Flashlight  //  Price: $9   (40% OFF!)", page);
+            for (int i = 0; i < rolled.Length; i++)
+                Assert.Equal(ship.Terminal.itemSalesPercentages[i] < 100, page.Split('\n').Single(line => line.StartsWith("* " + ship.Terminal.buyableItemsList[i].itemName + "  ")).Contains("OFF!"));
             Assert.Contains($"Jetpack  //  Price: ${UnityEngine.Mathf.RoundToInt(700 * UnityEngine.Mathf.RoundToInt(rolled[9] * 1.2f) / 100f)}", page);
             Client.Run.SalePercent = 50;
             Client.Run.SaleUntil = Cards.Quotas + 1;
@@ -94,16 +96,21 @@ namespace CalvoTec.Tests
         public void TerminalFormatterPagesGetTheSameLabels()
         {
             var ship = Ship.Start();
-            ship.Terminal.itemSalesPercentages = Enumerable.Repeat(80, ship.Terminal.buyableItemsList.Length).ToArray();
+            ship.Terminal.itemSalesPercentages = Enumerable.Repeat(90, ship.Terminal.buyableItemsList.Length).ToArray();
+            ship.Terminal.itemSalesPercentages[2] = 80;
             Store.Reset();
             var node = UnityEngine.ScriptableObject.CreateInstance<TerminalNode>();
             node.buyItemIndex = 2;
-            Assert.Contains("--20%", new TerminalFormatter.Nodes.Store().GetNodeText(node, ship.Terminal));
-            Assert.Contains("DISCOUNT: -20%", new TerminalFormatter.Nodes.Buy().GetNodeText(node, ship.Terminal));
+            Assert.Contains("Shovel  $24 -20%", new TerminalFormatter.Nodes.Store().GetNodeText(node, ship.Terminal));
+            Assert.Contains("DISCOUNT: 20%", new TerminalFormatter.Nodes.Buy().GetNodeText(node, ship.Terminal));
             Ship.Stack("prices", 2);
             Client.Refresh();
-            Assert.DoesNotContain("--", new TerminalFormatter.Nodes.Store().GetNodeText(node, ship.Terminal));
-            Assert.EndsWith("BUYING Shovel  $29\nMARKUP: +4%", new TerminalFormatter.Nodes.Buy().GetNodeText(node, ship.Terminal));
+            var page = new TerminalFormatter.Nodes.Store().GetNodeText(node, ship.Terminal);
+            Assert.Contains("Shovel  $29 -4%", page);
+            Assert.DoesNotContain("--", page);
+            Assert.EndsWith("BUYING Shovel  $29\nDISCOUNT: 4%", new TerminalFormatter.Nodes.Buy().GetNodeText(node, ship.Terminal));
+            node.buyItemIndex = 3;
+            Assert.EndsWith("BUYING Pro-flashlight  $27\nMARKUP: +8%", new TerminalFormatter.Nodes.Buy().GetNodeText(node, ship.Terminal));
         }
 
         [Fact]
