@@ -342,6 +342,7 @@ namespace Example
         public string Land(SelectableLevel level)
         {
             Round.currentLevel = level;
+            Breaker.isPowerOn = true;           // the level's own breaker box starts with the power on
             Round.StartGame();
             Local.carryWeight = 1.5f;
             Flashlight.isBeingUsed = true;

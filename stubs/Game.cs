@@ -139,7 +139,24 @@ public class StartOfRound : NetworkBehaviour
     public void Start()
     {
         inShipPhase = true;
+        LoadShipKeys();
         SetPlanetsWeather(connectedPlayersAmount);
+    }
+
+    /// <summary>A loaded save brings back the keys GameNetworkManager.SaveGame wrote, where the file holds them.</summary>
+    private void LoadShipKeys()
+    {
+        string file = GameNetworkManager.Instance.currentSaveFileName;
+        var time = TimeOfDay.Instance;
+        if (time != null && ES3.KeyExists("ProfitQuota", file))
+        {
+            time.profitQuota = ES3.Load<int>("ProfitQuota", file);
+            time.timesFulfilledQuota = ES3.Load<int>("QuotasPassed", file);
+            time.timeUntilDeadline = ES3.Load<int>("DeadlineTime", file);
+            time.UpdateProfitQuotaCurrentTime();
+        }
+        var terminal = FindObjectOfType<Terminal>();
+        if (terminal != null && ES3.KeyExists("GroupCredits", file)) terminal.groupCredits = ES3.Load<int>("GroupCredits", file);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
