@@ -31,6 +31,7 @@ namespace CalvoTec.Tests
         public void CardScreenOpensOnTheDealAndShowsTheCards()
         {
             var ship = Ship.Start();
+            Ship.Set(ship, "Gameplay", "RarityWeights", "1,0,0,0,0");
             ship.QuotaMet();
             ship.Frames(2f);
             Assert.DoesNotContain("QUOTA MET", ship.Screen());

@@ -66,7 +66,7 @@ namespace CalvoTec.Tests
             Assert.Equal(2f, Effects.PriceFactor, 3);
             Client.Run.Debuffs.Clear();
             var dealt = new List<Card>();
-            for (int i = 0; i < 30; i++) { Host.Deal(Steps.Mystery); dealt.AddRange(Client.Run.Offers); Host.Deal(Steps.Reward); dealt.AddRange(Client.Run.Offers); }
+            for (int i = 0; i < 300; i++) { Host.Deal(Steps.Mystery); dealt.AddRange(Client.Run.Offers); Host.Deal(Steps.Reward); dealt.AddRange(Client.Run.Offers); }
             Assert.Contains(dealt, card => card.AllDebuffs().Contains("glass_prices"));
             Assert.DoesNotContain(dealt, card => card.AllDebuffs().Contains("snail"));
             var gift = dealt.SelectMany(card => card.Bonuses).First(bonus => bonus.Kind == "gift");
