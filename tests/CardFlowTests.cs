@@ -309,6 +309,28 @@ namespace CalvoTec.Tests
         }
 
         [Fact]
+        public void ANewSessionShowsAClientOnlyTheNewHandTurnedUnderTheHostsPointer()
+        {
+            var ship = HostPicks();
+            ship.Join(1, "Alice");
+            ship.QuotaMet();
+            Host.SetHover(0);
+            var frame = ship.Network.CustomMessagingManager.Sent.Last(m => m.Name == "CalvoTec.State").Payload;
+
+            var client = GameHost.Start(new string[0], client: true);
+            client.Network.CustomMessagingManager.Receive("CalvoTec.State", NetworkManager.ServerClientId, frame);
+            client.Frames(12f);
+            // The next session: StartOfRound wakes in the ship with the quick menu free, the card canvas kept.
+            new UnityEngine.GameObject("StartOfRound").AddComponent<StartOfRound>().inShipPhase = true;
+            client.Menu.isMenuOpen = false;
+            client.Network.CustomMessagingManager.Receive("CalvoTec.State", NetworkManager.ServerClientId, frame);
+            client.Frames(12f);
+            var screen = client.Screen();
+            Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(screen, "NEW MOON").Count);
+            Assert.DoesNotContain("QUOTA CARD", screen);
+        }
+
+        [Fact]
         public void ABrokenFrameIsReportedAndTheClientKeepsItsRun()
         {
             Ship.Fresh();

@@ -91,11 +91,14 @@ internal static class CardScreen
         _lastVote = _pendingVote = _localHover = _seenDealt = _shownDealt = -1;
         _chipAt = _clockTicked = _soundHover = -1;
         _dealAt = _openAt = -1f;
+        // The cards go with their views; a scene teardown may have taken them already.
+        foreach (var view in Views) if (view.Body != null) Object.Destroy(view.Body.parent.gameObject);
         Views.Clear();
         Tickers.Clear();
         Heard.Length = 0;
         _decrypts = _chipShows = 0;
-        _chipBrackets = null;
+        // The brackets are built with the canvas, so they are hidden rather than dropped.
+        _chipBrackets?.Hide();
     }
 
     // Full stays full speed; Reduced caps a wait at 0.12 s; Off all but skips it.

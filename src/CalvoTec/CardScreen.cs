@@ -141,11 +141,14 @@ internal static class CardScreen {
         _lastVote = _pendingVote = _localHover = _seenDealt = _shownDealt = -1;
         _chipAt = _clockTicked = _soundHover = -1;
         _dealAt = _openAt = -1f;
+        // The cards go with their views; a scene teardown may have taken them already.
+        foreach (var v in Views) if (v.Body != null) Object.Destroy(v.Body.parent.gameObject);
         Views.Clear();
         Tickers.Clear();
         Heard.Length = 0;
         _decrypts = _chipShows = 0;
-        _chipBrackets = null;
+        // The brackets are built with the canvas, so they are hidden rather than dropped.
+        _chipBrackets?.Hide();
     }
 
     // Reduced animations cap every duration; off makes them instant.

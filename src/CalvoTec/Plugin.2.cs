@@ -36,7 +36,7 @@ namespace CalvoTec
             // Each class is patched on its own, so one failing patch only loses that class's
             // patches.
             foreach (Type type in new[] { typeof(Host), typeof(Client), typeof(Store),
-                typeof(Gates), typeof(Moons), typeof(Hud), typeof(Interiors), typeof(Bailout) })
+                typeof(Gates), typeof(Moons), typeof(Hud), typeof(Interiors), typeof(Bailout), typeof(PlayerEffects) })
             {
                 try { harmony.PatchAll(type); }
                 catch (Exception e) { Log.LogWarning($"{type.Name} failed: {e}"); }

@@ -31,7 +31,9 @@ internal class DealIn : MonoBehaviour
                 Delay *= 0.25f;
             }
             _start = Time.unscaledTime + Delay;
-            _group = gameObject.GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
+            // Unity's own null check, not ??: a missing component can come back as a fake null.
+            _group = gameObject.GetComponent<CanvasGroup>();
+            if (_group == null) _group = gameObject.AddComponent<CanvasGroup>();
         }
         // During the delay progress stays 0, holding the panel a full Distance below its resting
         // place and fully transparent.
