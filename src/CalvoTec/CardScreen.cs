@@ -370,12 +370,12 @@ internal static class CardScreen {
         if (_reroll != null && _reroll.activeSelf && keys.rKey.wasPressedThisFrame) { TriggerReroll(); return; }
 
         // The number keys pick the cards on screen, left to right.
-        var datLeft = new Key[] { Key.Digit1, Key.Digit2, Key.Digit3, Key.Digit4, Key.Digit5 };
+        var digitKeys = new Key[] { Key.Digit1, Key.Digit2, Key.Digit3, Key.Digit4, Key.Digit5 };
         // Only the first number key pressed in a frame counts, and if that card is not pickable
         // the loop stops. A client that is not the host, on a set that is not a vote, does
         // nothing.
-        for (int i = 0; i < Views.Count && i < datLeft.Length; i++) {
-            if (!keys[datLeft[i]].wasPressedThisFrame) continue;
+        for (int i = 0; i < Views.Count && i < digitKeys.Length; i++) {
+            if (!keys[digitKeys[i]].wasPressedThisFrame) continue;
             var view = Views[i];
             if (!Pickable(view)) break;
             if (Client.Run.Vote) CastVote(view.Index);
@@ -461,8 +461,8 @@ internal static class CardScreen {
         } else if (step == 3) {
             var time = TimeOfDay.Instance;
             // Adds "$sold of $quota sold." when TimeOfDay exists and leaves it out otherwise.
-            var was = time != null ? $" ${time.quotaFulfilled} of ${time.profitQuota} sold." : "";
-            Titles("DEADLINE MISSED", Cards.TierColors[2], "The quota wasn't met." + was + " Once a run, the Company offers a bailout before the firing.");
+            var sold = time != null ? $" ${time.quotaFulfilled} of ${time.profitQuota} sold." : "";
+            Titles("DEADLINE MISSED", Cards.TierColors[2], "The quota wasn't met." + sold + " Once a run, the Company offers a bailout before the firing.");
             _hint.text = _voteSet ? "Click a card to vote. The most votes wins, and if nobody votes the crew takes the bailout."
                 : Host.IsHost ? "Click a card to choose." : who + " chooses. Everyone sees the choice.";
         } else {
@@ -940,10 +940,10 @@ internal static class CardScreen {
             while (last + 1 < boxes.Count && wide + 6f + widths[last + 1] <= CardWidth)
                 wide += 6f + widths[++last];
 
-            float sum = (CardWidth - wide) / 2f;
+            float x = (CardWidth - wide) / 2f;
             for (int i = row; i <= last; i++) {
-                Ui.Place(boxes[i], sum, y, widths[i], 26f);
-                sum += widths[i] + 6f;
+                Ui.Place(boxes[i], x, y, widths[i], 26f);
+                x += widths[i] + 6f;
             }
             row = last + 1;
             y += 32f;
@@ -1006,11 +1006,11 @@ internal static class CardScreen {
         var sparks = new Spark[count];
         for (int i = 0; i < sparks.Length; i++) {
             var spark = Centered(Ui.Empty(pivot, "Spark"), 22f, 22f);
-            var bar = Centered(Ui.Box(spark, "Ray", Color.clear), 22f, 2f).GetComponent<Image>();
-            var bar2 = Centered(Ui.Box(spark, "Ray", Color.clear), 2f, 22f).GetComponent<Image>();
+            var horizontal = Centered(Ui.Box(spark, "Ray", Color.clear), 22f, 2f).GetComponent<Image>();
+            var vertical = Centered(Ui.Box(spark, "Ray", Color.clear), 2f, 22f).GetComponent<Image>();
             var core = Centered(Ui.Box(spark, "Core", Color.clear), 6f, 6f);
             core.localRotation = Quaternion.Euler(0f, 0f, 45f);
-            sparks[i] = new Spark { Rect = spark, Parts = new[] { bar, bar2, core.GetComponent<Image>() } };
+            sparks[i] = new Spark { Rect = spark, Parts = new[] { horizontal, vertical, core.GetComponent<Image>() } };
         }
         return sparks;
     }
@@ -1090,12 +1090,12 @@ internal static class CardScreen {
 
         if (card.Tier >= 0) { MysteryFace(view, card); return; }
 
-        int tier = Mathf.Clamp(card.Rarity, 0, 4);
-        view.Color = Cards.RarityColors[tier];
+        int rarity = Mathf.Clamp(card.Rarity, 0, 4);
+        view.Color = Cards.RarityColors[rarity];
         view.Edge.effectColor = view.Color;
         InnerBorder(view);
-        Gems(view, tier + 1);
-        Header(view, Cards.RarityNames[tier]);
+        Gems(view, rarity + 1);
+        Header(view, Cards.RarityNames[rarity]);
 
         // y is the top of the next block; each branch below moves it down.
         float y = 90f;
@@ -1108,9 +1108,9 @@ internal static class CardScreen {
             Ui.Place(name, 20f, y + 26f, CardWidth - 40f, Gap);
             Decrypt(name, card.Moon.ToUpperInvariant(), 0.018f, ticks: false);
             var caption = Moons.Caption(card.Moon);
-            var legacy = $"TIER {Moons.TierOf(card.Moon)}";
+            var tierText = $"TIER {Moons.TierOf(card.Moon)}";
             // A caption that starts with "TIER n" has that prefix rewritten through Moons.InTier.
-            if (caption.StartsWith(legacy)) caption = Moons.InTier(Moons.TierOf(card.Moon), legacy) + caption.Substring(legacy.Length);
+            if (caption.StartsWith(tierText)) caption = Moons.InTier(Moons.TierOf(card.Moon), tierText) + caption.Substring(tierText.Length);
             Ui.Place(Ui.Text(view.Content, caption, 20f, Grey, TextAlignmentOptions.Center), 0f, y + 88f, CardWidth, 28f);
             if (card.MoreMoons.Count > 0) {
                 // Angle brackets are removed from extra moon names, so with richText on, only the
@@ -1128,13 +1128,13 @@ internal static class CardScreen {
             var blessing = Cards.Debuff(card.Blessing);
             if (blessing != null) {
                 Ui.Place(Ui.Text(view.Content, "EVERY MOON IS OPEN  ·  A BLESSING", 18f, Grey, TextAlignmentOptions.Center), 0f, y, CardWidth, 26f);
-                var free = blessing.Name.ToUpperInvariant();
-                var name = Ui.Text(view.Content, free, 38f, Cards.TierColors[3], TextAlignmentOptions.Center);
+                var blessingName = blessing.Name.ToUpperInvariant();
+                var name = Ui.Text(view.Content, blessingName, 38f, Cards.TierColors[3], TextAlignmentOptions.Center);
                 name.enableAutoSizing = true;
                 name.fontSizeMin = 22f; name.fontSizeMax = 38f;
                 name.richText = false;
                 Ui.Place(name, 20f, y + 26f, CardWidth - 40f, Gap);
-                Decrypt(name, free, 0.018f, ticks: false);
+                Decrypt(name, blessingName, 0.018f, ticks: false);
                 var what = Ui.Text(view.Content, blessing.Description, 20f, Grey, TextAlignmentOptions.Center, wrap: true);
                 Ui.Place(what, 20f, y + 88f, CardWidth - 40f, 52f);
                 Line(view, y + 146f);
@@ -1162,10 +1162,10 @@ internal static class CardScreen {
         view.Color = Cards.TierColors[tier];
         view.Edge.effectColor = view.Color;
         InnerBorder(view);
-        int cleared = Cards.Rank(tier);
+        int rank = Cards.Rank(tier);
         // A negative rank gives |rank| gems and a rank of zero or more gives rank+1: rank -2 → 2,
         // rank 0 → 1, rank 3 → 4.
-        Gems(view, cleared < 0 ? -cleared : cleared + 1);
+        Gems(view, rank < 0 ? -rank : rank + 1);
         Header(view, Cards.TierNames[tier]);
 
         string title = debuff != null ? debuff.Name.ToUpperInvariant() : "ALL CLEAR";
@@ -1226,13 +1226,13 @@ internal static class CardScreen {
 
         if (bail) {
             // Without a catch debuff the name reads "NONE" and the copy explains why.
-            var escrow = Cards.Debuff(card.Debuff);
+            var debuff = Cards.Debuff(card.Debuff);
             Ui.Place(Ui.Text(view.Content, "THE CATCH", 18f, Grey, TextAlignmentOptions.Center), 0f, 300f, CardWidth, 26f);
-            var name = Ui.Text(view.Content, escrow != null ? escrow.Name.ToUpperInvariant() : "NONE", 28f, escrow != null ? Cards.TierColors[2] : White, TextAlignmentOptions.Center);
+            var name = Ui.Text(view.Content, debuff != null ? debuff.Name.ToUpperInvariant() : "NONE", 28f, debuff != null ? Cards.TierColors[2] : White, TextAlignmentOptions.Center);
             name.richText = false;
             name.enableAutoSizing = true; name.fontSizeMin = 18f; name.fontSizeMax = 28f;
             Ui.Place(name, 20f, 326f, CardWidth - 40f, 36f);
-            var why = Ui.Text(view.Content, escrow != null ? escrow.Description : "Every Doomed debuff is in the run already.", 18f, Grey, TextAlignmentOptions.Top, wrap: true);
+            var why = Ui.Text(view.Content, debuff != null ? debuff.Description : "Every Doomed debuff is in the run already.", 18f, Grey, TextAlignmentOptions.Top, wrap: true);
             why.enableAutoSizing = true; why.fontSizeMin = 12f; why.fontSizeMax = 18f;
             Ui.Place(why, 36f, 364f, CardWidth - 72f, 72f);
         }

@@ -320,8 +320,8 @@ static class CardsCustom
             }
             // Only non-blank string items are used, trimmed; numbers or objects in the list are
             // ignored.
-            if (root.TryGetValue("disableCards", out object dc) && dc is List<object> dcl)
-                foreach (object o in dcl) if (o is string s && !string.IsNullOrWhiteSpace(s)) DisabledCards.Add(s.Trim());
+            if (root.TryGetValue("disableCards", out object disabledObj) && disabledObj is List<object> disabledList)
+                foreach (object o in disabledList) if (o is string s && !string.IsNullOrWhiteSpace(s)) DisabledCards.Add(s.Trim());
 
             // Extra mystery gates
             if (root.TryGetValue("customGates", out object custGatesObj) && custGatesObj is List<object> custGatesList)
@@ -401,9 +401,9 @@ static class CardsCustom
             }
 
             // Custom Free Delivery lists by rarity
-            if (root.TryGetValue("customDeliveries", out object custDelObj) && custDelObj is Dictionary<string, object> custDelObj2)
+            if (root.TryGetValue("customDeliveries", out object custDelObj) && custDelObj is Dictionary<string, object> custDelMap)
             {
-                foreach (KeyValuePair<string, object> kv in custDelObj2)
+                foreach (KeyValuePair<string, object> kv in custDelMap)
                 {
                     // Keys must be rarity numbers from 0 to 4; other keys are ignored.
                     if (int.TryParse(kv.Key, out int rarity) && rarity >= 0 && rarity <= 4)

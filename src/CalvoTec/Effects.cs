@@ -345,9 +345,9 @@ namespace CalvoTec
 
             // Saved before the charm so the line shows the stack change, or no change when the cap
             // is reached.
-            var wasRate = run.Count("prices_l");
+            var wasStacks = run.Count("prices_l");
             Give(run, new Bonus { Kind = "charm", Target = "prices_l" });
-            done.Add($"charm: Coupon stacks {wasRate} -> {run.Count("prices_l")}");
+            done.Add($"charm: Coupon stacks {wasStacks} -> {run.Count("prices_l")}");
 
             Give(run, new Bonus { Kind = "xpnow", Amount = 100 });
             Give(run, new Bonus { Kind = "point", Amount = 1 });

@@ -55,20 +55,20 @@ internal static class Interiors {
 
         // The share of the stock layouts' chances moves to their expanded versions; a setting of
         // 2 hands all of it over.
-        var share = Settings.ExpandedInteriors;
-        if (share > 0) {
+        var mode = Settings.ExpandedInteriors;
+        if (mode > 0) {
             // Any setting above 0 other than 2 follows the taper over quotas fulfilled.
-            var half = share == 2 ? 1f : ExpandedShare(quotas);
+            var share = mode == 2 ? 1f : ExpandedShare(quotas);
             // Facility and Mineshaft are split separately. Each call returns the weight its
             // expanded version now holds, or 0 when that interior isn't loaded or the moon lists
             // none of the matching stock layouts.
-            var facility = Split(__result, FacilityLayouts, Find(ExpandedFacility), half);
-            var mineshaft = Split(__result, MineshaftLayouts, Find(ExpandedMineshaft), half);
+            var facility = Split(__result, FacilityLayouts, Find(ExpandedFacility), share);
+            var mineshaft = Split(__result, MineshaftLayouts, Find(ExpandedMineshaft), share);
 
             // Entries left with no chance are dropped.
             __result.RemoveAll(flow => flow == null || flow.rarity <= 0);
             if (debugResults && facility + mineshaft > 0)
-                Plugin.Log.LogInfo($"Interiors: the expanded versions get {half:P0} of this moon's Facility ({facility}) and Mineshaft ({mineshaft}) chances");
+                Plugin.Log.LogInfo($"Interiors: the expanded versions get {share:P0} of this moon's Facility ({facility}) and Mineshaft ({mineshaft}) chances");
         }
 
         // By the moon's tier: the game's own interiors lose chances, the others are evened out.

@@ -85,14 +85,14 @@ internal static class LguLink {
     static void RankupNow(string upgrade, int levels) {
         foreach (var node in UpgradeApi.GetUpgradeNodes()) {
             if (node != null && (node.OriginalName == upgrade || node.Name == upgrade)) {
-                var gone = 0;
+                var given = 0;
                 // Levels of 0 or less rank nothing. Asking for more than remain stops at the top,
                 // and the log reports how many were actually given.
-                while (gone < levels && CanRankUp(node)) {
+                while (given < levels && CanRankUp(node)) {
                     UpgradeApi.TriggerUpgradeRankup(node);
-                    gone++;
+                    given++;
                 }
-                Plugin.Log.LogInfo($"Cards: gave the crew {gone} level(s) of {upgrade}");
+                Plugin.Log.LogInfo($"Cards: gave the crew {given} level(s) of {upgrade}");
                 return;
             }
         }

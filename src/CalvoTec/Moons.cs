@@ -170,13 +170,13 @@ namespace CalvoTec
                 }
                 // A custom tier wins in every mode. At tier 0 it also takes one of the starter
                 // cap's free slots.
-                if (CardsCustom.MoonTiers.TryGetValue(name, out int uit)) { AutoTierCache[name] = uit; if (uit == 0) freeOpenCount++; continue; }
+                if (CardsCustom.MoonTiers.TryGetValue(name, out int customTier)) { AutoTierCache[name] = customTier; if (customTier == 0) freeOpenCount++; continue; }
                 // In curated mode a moon the ladder doesn't list also lands on 0, so it is open
                 // from the start.
                 if (mode == MoonTierMode.Curated)
                 {
-                    int curTier = CuratedTierOf(name);
-                    if (curTier > 0) AutoTierCache[name] = curTier;
+                    int curated = CuratedTierOf(name);
+                    if (curated > 0) AutoTierCache[name] = curated;
                     else AutoTierCache[name] = 0;
                     continue;
                 }
@@ -192,23 +192,23 @@ namespace CalvoTec
                         // moon in line for a starter free slot.
                         int pr = meta.Found && meta.RoutePrice >= 0 ? meta.RoutePrice : RoutePriceRaw(name);
                         if (pr < 0) pr = 0;
-                        int curPrice = CuratedTierOf(name);
-                        auto.Add((name, pr, level.riskLevel ?? "", curPrice >= 0, curPrice));
+                        int curated = CuratedTierOf(name);
+                        auto.Add((name, pr, level.riskLevel ?? "", curated >= 0, curated));
                     }
                     continue;
                 }
                 // In the remaining mode the curated ladder decides first. Only moons it doesn't
                 // list are ranked by price.
-                int curVanilla = CuratedTierOf(name);
-                if (curVanilla >= 0)
+                int ladderTier = CuratedTierOf(name);
+                if (ladderTier >= 0)
                 {
-                    AutoTierCache[name] = curVanilla;
-                    if (curVanilla == 0) freeOpenCount++;
+                    AutoTierCache[name] = ladderTier;
+                    if (ladderTier == 0) freeOpenCount++;
                     continue;
                 }
                 int price = meta.Found && meta.RoutePrice >= 0 ? meta.RoutePrice : RoutePriceRaw(name);
                 if (price < 0) price = 0;
-                auto.Add((name, price, level.riskLevel ?? "", curVanilla >= 0, curVanilla));
+                auto.Add((name, price, level.riskLevel ?? "", ladderTier >= 0, ladderTier));
             }
             // Cheapest first with the name as tie-break. All unpriced moons sit at 0, so they take
             // the starter cap's free slots in alphabetical order.
@@ -258,11 +258,11 @@ namespace CalvoTec
         internal static int TierOf(string moon)
         {
             if (string.IsNullOrEmpty(moon) || Settings.ActiveMoonTierMode == MoonTierMode.Off) return 0;
-            if (CardsCustom.MoonTiers.TryGetValue(moon, out int uit)) return uit;
+            if (CardsCustom.MoonTiers.TryGetValue(moon, out int customTier)) return customTier;
             EnsureCache();
-            if (AutoTierCache.TryGetValue(moon, out int atier)) return atier;
-            int cur = CuratedTierOf(moon);
-            return cur > 0 ? cur : 0;
+            if (AutoTierCache.TryGetValue(moon, out int autoTier)) return autoTier;
+            int curated = CuratedTierOf(moon);
+            return curated > 0 ? curated : 0;
         }
 
         /// <summary>
@@ -353,11 +353,10 @@ namespace CalvoTec
             var installed = Installed();
             if (Settings.ActiveMoonTierMode == MoonTierMode.Off)
                 return "Moons: " + installed.Count + " available (moon locking off).";
-            int open = 0, locked = 0;
+            int open = 0, total = 0;
             string next = null;
-            // `locked` ends up counting every installed moon and serves as the total in the
-            // sentence. `open` counts the unlocked ones.
-            foreach (var moon in installed) { locked++; if (!IsLocked(moon)) open++; }
+            // `total` counts every installed moon and `open` the unlocked ones.
+            foreach (var moon in installed) { total++; if (!IsLocked(moon)) open++; }
             // Stops at the lowest tier that still has a locked moon. More than six names show as
             // the first six plus a "+N" count.
             for (int tier = 1; tier <= 4 && next == null; tier++)
@@ -370,7 +369,7 @@ namespace CalvoTec
                     next = "Next: " + InTier(tier, "tier " + tier + ", " + names) + ".";
                 }
             }
-            return "Moons open: " + open + " of " + locked + ". " + (next ?? "Every moon is open.");
+            return "Moons open: " + open + " of " + total + ". " + (next ?? "Every moon is open.");
         }
 
         // The level a route node leads to. A node marked -2 carries it on its confirm options instead, so look one hop

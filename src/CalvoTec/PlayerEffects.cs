@@ -70,11 +70,11 @@ namespace CalvoTec
         {
             if (_weighed == __instance && _realWeight >= 0f)
             {
-                float mod = Mathf.Max(1f, 1f + (_realWeight - 1f) * _weightFactor);
+                float scaled = Mathf.Max(1f, 1f + (_realWeight - 1f) * _weightFactor);
                 // Any change Update made is kept by carrying over its difference from the scaled
                 // value. With a real weight of 1.5 scaled to 2.0, an Update that leaves 2.2
                 // restores 1.5 + 0.2 = 1.7.
-                __instance.carryWeight = Mathf.Max(1f, _realWeight + (__instance.carryWeight - mod));
+                __instance.carryWeight = Mathf.Max(1f, _realWeight + (__instance.carryWeight - scaled));
                 _weighed = null;
                 _realWeight = -1f;
             }

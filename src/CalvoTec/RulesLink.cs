@@ -203,12 +203,12 @@ internal static class RulesLink
             if (!Host.IsHost || hazards == null) return;
             // Landmines share the Mines factor and turrets the Turrets factor; every other hazard is a trap.
             var mines = Effects.Mines; var turrets = Effects.Turrets; var traps = Effects.Traps;
-            foreach (var charge in hazards)
+            foreach (var hazard in hazards)
             {
                 // Entries with no hazard type, prefab or spawn curve are skipped and left as they
                 // are.
-                var prefab = charge?.hazardType != null ? charge.hazardType.prefabToSpawn : null;
-                if (prefab == null || charge.numberToSpawn == null) continue;
+                var prefab = hazard?.hazardType != null ? hazard.hazardType.prefabToSpawn : null;
+                if (prefab == null || hazard.numberToSpawn == null) continue;
                 // Checks run in order, so a prefab that has both a Landmine and a Turret counts as
                 // a mine. Prefabs that match none of the three get factor 1 and are skipped below.
                 // Inactive children are included in the search.
@@ -218,10 +218,10 @@ internal static class RulesLink
                 if (Mathf.Approximately(factor, 1f)) continue;
                 // The original curve is recorded before it is replaced, so RestoreTraps can put
                 // back exactly this object.
-                TrapCurves.Add(new KeyValuePair<IndoorMapHazard, AnimationCurve>(charge, charge.numberToSpawn));
+                TrapCurves.Add(new KeyValuePair<IndoorMapHazard, AnimationCurve>(hazard, hazard.numberToSpawn));
                 // Scaled builds a new curve from a copy of the keyframes, and Unity's keys
                 // property returns a copy, so the recorded original is not changed.
-                charge.numberToSpawn = Capped(Scaled(charge.numberToSpawn, factor), MaxTrapsEach);
+                hazard.numberToSpawn = Capped(Scaled(hazard.numberToSpawn, factor), MaxTrapsEach);
             }
         }
 

@@ -667,10 +667,10 @@ namespace DradeBex
                 Glitches[i] = glitch;
                 return;
             }
-            var collage = new Glitching { Text = text, End = Now + duration };
+            var added = new Glitching { Text = text, End = Now + duration };
             // Copies the clean vertices now, before any tear touches them.
-            Recopy(ref collage);
-            Glitches.Add(collage);
+            Recopy(ref added);
+            Glitches.Add(added);
         }
 
         private static void Recopy(ref Glitching glitch)
