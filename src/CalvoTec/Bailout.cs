@@ -26,7 +26,7 @@ namespace CalvoTec
             if (!Host.IsHost || __instance.isChallengeFile || __instance.firingPlayersCutsceneRunning || Client.Run.BailoutUsed || !Settings.BailoutVote) return true;
             Plugin.Log.LogInfo("Bailout: the deadline passed with the quota short, so the crew votes on a bailout before the firing");
             __instance.AllPlayersHaveRevivedClientRpc();
-            Host.Deal(3);
+            Host.Deal(Steps.Bailout);
             // Returning false skips the original RPC, so nobody is fired while the vote runs.
             return false;
         }

@@ -137,7 +137,7 @@ internal static class CardScreen {
     /// </summary>
     internal static void Reset() {
         _open = _revealed = _voteSet = false;
-        _mode = 0;
+        _mode = Steps.None;
         _lastVote = _pendingVote = _localHover = _seenDealt = _shownDealt = -1;
         _chipAt = _clockTicked = _soundHover = -1;
         _dealAt = _openAt = -1f;
@@ -153,8 +153,8 @@ internal static class CardScreen {
 
     // Reduced animations cap every duration; off makes them instant.
     private static float Seconds(float full) => Fx.Mode switch {
-        DradeBex.FxMode.Off => 0.001f,
-        DradeBex.FxMode.Reduced => Mathf.Min(full, 0.12f),
+        FxMode.Off => 0.001f,
+        FxMode.Reduced => Mathf.Min(full, Fx.ReducedSeconds),
         _ => full,
     };
     /// <summary>
@@ -168,8 +168,8 @@ internal static class CardScreen {
     /// 8.33, so a 0→1 ease takes at most 0.12s; Off uses 1000 to finish in one frame.
     /// </summary>
     private static float Rate(float perSecond) => Fx.Mode switch {
-        DradeBex.FxMode.Off => 1000f,
-        DradeBex.FxMode.Reduced => Mathf.Max(perSecond, 1f / 0.12f),
+        FxMode.Off => 1000f,
+        FxMode.Reduced => Mathf.Max(perSecond, 1f / Fx.ReducedSeconds),
         _ => perSecond,
     };
 
@@ -239,16 +239,16 @@ internal static class CardScreen {
     /// </summary>
     internal static void OnState(RunState run) {
         if (run.Dealt < _seenDealt) _seenDealt = -1;
-        if (run.Step != 0 && run.Dealt != _seenDealt) {
+        if (run.Step != Steps.None && run.Dealt != _seenDealt) {
             _seenDealt = run.Dealt;
             if (!_open) {
-                _openAt = Time.unscaledTime + (run.Step == 1 ? 7f : 0.5f);
+                _openAt = Time.unscaledTime + (run.Step == Steps.Reward ? 7f : 0.5f);
                 _leaveTerminal = true;
             }
         }
         // The deadline is rebuilt from the seconds left on each update, because unscaledTime is
         // local to each machine.
-        if (run.Vote && run.Step != 0) _voteDeadline = Time.unscaledTime + run.VoteLeft;
+        if (run.Vote && run.Step != Steps.None) _voteDeadline = Time.unscaledTime + run.VoteLeft;
         // While closed only the scheduling above runs; Sync and ShowVotes need the built UI and
         // the current views.
         if (!_open) return;
@@ -264,7 +264,7 @@ internal static class CardScreen {
     internal static void Open() {
         var player = Client.Local;
         var round = StartOfRound.Instance;
-        if (_open || Client.Run.Step == 0 || player == null || round == null || !round.inShipPhase || player.isPlayerDead
+        if (_open || Client.Run.Step == Steps.None || player == null || round == null || !round.inShipPhase || player.isPlayerDead
             || player.inTerminalMenu || player.isTypingChat || player.quickMenuManager == null || player.quickMenuManager.isMenuOpen) return;
 
         if (_canvas == null) Build();
@@ -276,7 +276,7 @@ internal static class CardScreen {
         // open.
         _openAt = -1f;
         _shownDealt = -1; // the first sync deals whatever is in the run
-        _mode = 0;
+        _mode = Steps.None;
         player.quickMenuManager.isMenuOpen = true;
         // Frees the cursor so the cards can be clicked.
         Cursor.lockState = CursorLockMode.None;
@@ -316,8 +316,8 @@ internal static class CardScreen {
     /// </summary>
     internal static void Tick() {
         if (!_open) {
-            if (_openAt < 0f && Client.Run.Step != 0) _openAt = Time.unscaledTime + ReopenSeconds;
-            if (_openAt >= 0f && Time.unscaledTime >= _openAt && Client.Run.Step != 0) {
+            if (_openAt < 0f && Client.Run.Step != Steps.None) _openAt = Time.unscaledTime + ReopenSeconds;
+            if (_openAt >= 0f && Time.unscaledTime >= _openAt && Client.Run.Step != Steps.None) {
                 // A fresh deal pulls the player out of the terminal once.
                 var local = Client.Local;
                 // With no Terminal in the scene, the quit is skipped.
@@ -348,8 +348,8 @@ internal static class CardScreen {
         if (_dealAt >= 0f && Time.unscaledTime >= _dealAt) {
             _dealAt = -1f;
             var run = Client.Run;
-            if (run.Step != 0) Deal(run.Offers, run.Step, run.Dealt);
-            else if (run.PickedStep == 2) { Deal(run.PickedFrom, 2, run.Dealt); Reveal(run); }
+            if (run.Step != Steps.None) Deal(run.Offers, run.Step, run.Dealt);
+            else if (run.PickedStep == Steps.Mystery) { Deal(run.PickedFrom, Steps.Mystery, run.Dealt); Reveal(run); }
             else Close(); // the run started over
         }
 
@@ -387,7 +387,7 @@ internal static class CardScreen {
     // Only on the reward screen (step 1), host, right after a deal.
     private static void TriggerReroll() {
         // Sends only the request; new offers arrive later as a new deal through OnState.
-        if (!Host.IsHost || _mode != 1 || _revealed || _dealAt >= 0f || Client.Run.Rerolls <= 0) return;
+        if (!Host.IsHost || _mode != Steps.Reward || _revealed || _dealAt >= 0f || Client.Run.Rerolls <= 0) return;
         Sound(Cue.Press); Net.SendReroll();
     }
 
@@ -396,7 +396,7 @@ internal static class CardScreen {
         // Shown under the same conditions as TriggerReroll, plus the run still at step 1, so the
         // button cannot linger after the step moves on. The label shows the count, for example "[
         // REROLL (2) ]".
-        bool show = Host.IsHost && _mode == 1 && !_revealed && _dealAt < 0f && Client.Run.Step == 1 && Client.Run.Rerolls > 0;
+        bool show = Host.IsHost && _mode == Steps.Reward && !_revealed && _dealAt < 0f && Client.Run.Step == Steps.Reward && Client.Run.Rerolls > 0;
         _reroll.SetActive(show);
         if (!show) return;
         if (_rerollLabel != null) _rerollLabel.text = $"[ REROLL ({Client.Run.Rerolls}) ]";
@@ -410,15 +410,15 @@ internal static class CardScreen {
     /// once, guarded by _revealed. An unrevealed screen with no deal scheduled means the run reset.
     /// </summary>
     private static void Sync(RunState run) {
-        if (run.Step != 0) {
+        if (run.Step != Steps.None) {
             if (_shownDealt != run.Dealt && _dealAt < 0f) {
                 // A new deal right after a reward pick: the pick shows first, the deal follows.
-                if (_mode == 1 && run.PickedStep == 1 && _shownDealt == run.Dealt - 1) { ShowPick(run.Picked); _dealAt = Time.unscaledTime + 1.4f; }
+                if (_mode == Steps.Reward && run.PickedStep == Steps.Reward && _shownDealt == run.Dealt - 1) { ShowPick(run.Picked); _dealAt = Time.unscaledTime + 1.4f; }
                 else Deal(run.Offers, run.Step, run.Dealt);
             }
-        } else if (_mode == 2 && run.PickedStep == 2 && !_revealed) Reveal(run);
-        else if (_mode == 1 && run.PickedStep == 1 && _shownDealt == run.Dealt && !_revealed) Taken(run);
-        else if (_mode == 3 && run.PickedStep == 3 && _shownDealt == run.Dealt && !_revealed) Decided(run);
+        } else if (_mode == Steps.Mystery && run.PickedStep == Steps.Mystery && !_revealed) Reveal(run);
+        else if (_mode == Steps.Reward && run.PickedStep == Steps.Reward && _shownDealt == run.Dealt && !_revealed) Taken(run);
+        else if (_mode == Steps.Bailout && run.PickedStep == Steps.Bailout && _shownDealt == run.Dealt && !_revealed) Decided(run);
         else if (!_revealed && _dealAt < 0f) Close(); // a restart
     }
 
@@ -444,13 +444,13 @@ internal static class CardScreen {
 
         float now = Time.unscaledTime;
         // The cards arrive one at a time, not as a spread.
-        float gap = Fx.Full ? 0.15f : Fx.Mode == DradeBex.FxMode.Reduced ? 0.04f : 0f;
+        float gap = Fx.Full ? 0.15f : Fx.Mode == FxMode.Reduced ? 0.04f : 0f;
         // Steps 1 and 3 flip face up by themselves after landing; mystery cards (step 2) stay on
         // their backs until Reveal.
-        for (int i = 0; i < cards.Count; i++) Views.Add(MakeView(i, cards.Count, cards[i], step != 2, now + gap * i));
+        for (int i = 0; i < cards.Count; i++) Views.Add(MakeView(i, cards.Count, cards[i], step != Steps.Mystery, now + gap * i));
 
         var who = HostName();
-        if (step == 1) {
+        if (step == Steps.Reward) {
             if (_voteSet) {
                 Titles("QUOTA MET", White, "Vote for a reward card: new moons to fly to, and a bonus.");
                 _hint.text = "Click a card to vote. You can change your vote until the time runs out, and the most votes wins.";
@@ -458,11 +458,11 @@ internal static class CardScreen {
                 Titles("QUOTA MET", White, Host.IsHost ? "Take one reward card: new moons to fly to, and a bonus." : who + " is picking a reward card: new moons and a bonus.");
                 _hint.text = Host.IsHost ? "Click a card to take it." : "Only the host picks. Everyone sees the pick.";
             }
-        } else if (step == 3) {
+        } else if (step == Steps.Bailout) {
             var time = TimeOfDay.Instance;
             // Adds "$sold of $quota sold." when TimeOfDay exists and leaves it out otherwise.
             var sold = time != null ? $" ${time.quotaFulfilled} of ${time.profitQuota} sold." : "";
-            Titles("DEADLINE MISSED", Cards.TierColors[2], "The quota wasn't met." + sold + " Once a run, the Company offers a bailout before the firing.");
+            Titles("DEADLINE MISSED", Cards.TierColors[Cards.Doomed], "The quota wasn't met." + sold + " Once a run, the Company offers a bailout before the firing.");
             _hint.text = _voteSet ? "Click a card to vote. The most votes wins, and if nobody votes the crew takes the bailout."
                 : Host.IsHost ? "Click a card to choose." : who + " chooses. Everyone sees the choice.";
         } else {
@@ -503,8 +503,8 @@ internal static class CardScreen {
         // other cards flip at +0.9s and +1.15s. Views beyond PickedFrom's count are left alone.
         _revealed = true;
         float now = Time.unscaledTime;
-        float flipAt = now + (Fx.Full ? 0.9f : Fx.Mode == DradeBex.FxMode.Reduced ? 0.3f : 0f);
-        float cascade = Fx.Full ? 0.25f : Fx.Mode == DradeBex.FxMode.Reduced ? 0.1f : 0f;
+        float flipAt = now + (Fx.Full ? 0.9f : Fx.Mode == FxMode.Reduced ? 0.3f : 0f);
+        float cascade = Fx.Full ? 0.25f : Fx.Mode == FxMode.Reduced ? 0.1f : 0f;
         foreach (var view in Views) if (view.Index < run.PickedFrom.Count) {
             view.Card = run.PickedFrom[view.Index];
             view.Chosen = view.Index == run.Picked;
@@ -559,17 +559,17 @@ internal static class CardScreen {
         ShowPick(run.Picked);
         var card = run.Picked >= 0 && run.Picked < run.PickedFrom.Count ? run.PickedFrom[run.Picked] : null;
         // Any card whose Choice is not "bailout", or a missing pick, is shown as the firing.
-        if (card != null && card.Choice == "bailout") {
-            var red = Cards.TierColors[2];
+        if (card != null && card.Choice == Bailout.Take) {
+            var red = Cards.TierColors[Cards.Doomed];
             var debuff = Cards.Debuff(card.Debuff);
-            Titles("BAILOUT TAKEN", Cards.TierColors[3], $"{Bailout.Days} more days to meet the same quota." + (debuff != null ? " The catch: " + debuff.Name + ", for the rest of the run." : ""));
+            Titles("BAILOUT TAKEN", Cards.TierColors[Cards.Blessed], $"{Bailout.Days} more days to meet the same quota." + (debuff != null ? " The catch: " + debuff.Name + ", for the rest of the run." : ""));
             // In a vote set with no votes at all, the hint says why the bailout won.
             if (_voteSet && run.Votes.Count == 0) _hint.text = "Nobody voted, so the crew takes the bailout.";
             if (debuff != null) { Sound(Cue.Injury); Fx.Flash(_screenFlash, red, 0.22f, 0.8f, true); }
             _continue.SetActive(true);
             _continueTile.Init();
         } else {
-            Titles("FIRED", Cards.TierColors[2], "The crew took the firing. The run starts over.");
+            Titles("FIRED", Cards.TierColors[Cards.Doomed], "The crew took the firing. The run starts over.");
             Sound(Cue.Warning);
             _closeAt = Time.unscaledTime + 4f;
         }
@@ -720,7 +720,7 @@ internal static class CardScreen {
     private static float FitScale(int count) => count >= 5 ? 0.9f : 1f;
 
     private static View MakeView(int index, int count, Card card, bool reward, float dealStart) {
-        float x = 960f + CardScreen.Slot(index, count) - CardWidth / 2f;
+        float x = 960f + Slot(index, count) - CardWidth / 2f;
         var slot = Ui.Place(Ui.Empty(_cards, "Card"), x, Top, CardWidth, CardHeight);
         // Each later card goes beneath the earlier ones in draw order.
         slot.SetAsFirstSibling();
@@ -730,7 +730,7 @@ internal static class CardScreen {
         // Reward and deadline cards flip 0.1s after landing (at once when off) and can be picked
         // only after the flip. Full mode: 0.65 + 0.1 + 0.42 = ready 1.17s after the card's own
         // deal start.
-        if (reward) { view.FlipStart = dealStart + DealSeconds + (Fx.Mode == DradeBex.FxMode.Off ? 0f : 0.1f) ; view.ReadyAt = view.FlipStart + FlipSeconds; }
+        if (reward) { view.FlipStart = dealStart + DealSeconds + (Fx.Mode == FxMode.Off ? 0f : 0.1f) ; view.ReadyAt = view.FlipStart + FlipSeconds; }
 
         view.Body = Centered(Ui.Empty(slot, "Body"), CardWidth, CardHeight);
         // The moving art never blocks the pointer, so hover and click always land on the still
@@ -847,7 +847,7 @@ internal static class CardScreen {
     /// <summary>
     /// Client id 0 is used when no NetworkManager exists.
     /// </summary>
-    private static ulong LocalId => Unity.Netcode.NetworkManager.Singleton != null ? Unity.Netcode.NetworkManager.Singleton.LocalClientId : 0;
+    private static ulong LocalId => NetworkManager.Singleton != null ? NetworkManager.Singleton.LocalClientId : 0;
 
     /// <summary>
     /// Connected players plus one, or 1 without a round; Animate treats it as the number of voters.
@@ -1090,7 +1090,7 @@ internal static class CardScreen {
 
         if (card.Tier >= 0) { MysteryFace(view, card); return; }
 
-        int rarity = Mathf.Clamp(card.Rarity, 0, 4);
+        int rarity = Mathf.Clamp(card.Rarity, Cards.Common, Cards.Legendary);
         view.Color = Cards.RarityColors[rarity];
         view.Edge.effectColor = view.Color;
         InnerBorder(view);
@@ -1129,7 +1129,7 @@ internal static class CardScreen {
             if (blessing != null) {
                 Ui.Place(Ui.Text(view.Content, "EVERY MOON IS OPEN  ·  A BLESSING", 18f, Grey, TextAlignmentOptions.Center), 0f, y, CardWidth, 26f);
                 var blessingName = blessing.Name.ToUpperInvariant();
-                var name = Ui.Text(view.Content, blessingName, 38f, Cards.TierColors[3], TextAlignmentOptions.Center);
+                var name = Ui.Text(view.Content, blessingName, 38f, Cards.TierColors[Cards.Blessed], TextAlignmentOptions.Center);
                 name.enableAutoSizing = true;
                 name.fontSizeMin = 22f; name.fontSizeMax = 38f;
                 name.richText = false;
@@ -1208,8 +1208,8 @@ internal static class CardScreen {
     private static void ChoiceFace(View view, Card card) {
         // Only "bailout" gets the bailout face; any other choice is the firing. Colour is tier 3
         // for the bailout and tier 2 for the firing.
-        bool bail = card.Choice == "bailout";
-        view.Color = Cards.TierColors[bail ? 3 : 2];
+        bool bail = card.Choice == Bailout.Take;
+        view.Color = Cards.TierColors[bail ? Cards.Blessed : Cards.Doomed];
         view.Edge.effectColor = view.Color;
         InnerBorder(view);
         Gems(view, 1);
@@ -1228,7 +1228,7 @@ internal static class CardScreen {
             // Without a catch debuff the name reads "NONE" and the copy explains why.
             var debuff = Cards.Debuff(card.Debuff);
             Ui.Place(Ui.Text(view.Content, "THE CATCH", 18f, Grey, TextAlignmentOptions.Center), 0f, 300f, CardWidth, 26f);
-            var name = Ui.Text(view.Content, debuff != null ? debuff.Name.ToUpperInvariant() : "NONE", 28f, debuff != null ? Cards.TierColors[2] : White, TextAlignmentOptions.Center);
+            var name = Ui.Text(view.Content, debuff != null ? debuff.Name.ToUpperInvariant() : "NONE", 28f, debuff != null ? Cards.TierColors[Cards.Doomed] : White, TextAlignmentOptions.Center);
             name.richText = false;
             name.enableAutoSizing = true; name.fontSizeMin = 18f; name.fontSizeMax = 28f;
             Ui.Place(name, 20f, 326f, CardWidth - 40f, 36f);
@@ -1261,13 +1261,13 @@ internal static class CardScreen {
         // 0.16 at rank -3 or lower, and 0.06 for ranks 0 to -2.
         view.FlashAt = now;
         if (!string.IsNullOrEmpty(view.Card.Choice)) {
-            Sound(view.Card.Choice == "bailout" ? Cue.Flip : Cue.Reveal);
+            Sound(view.Card.Choice == Bailout.Take ? Cue.Flip : Cue.Reveal);
             return;
         }
         if (view.Card.Tier < 0) {
-            int rarity = Mathf.Clamp(view.Card.Rarity, 0, 4);
-            Sound(rarity <= 1 ? Cue.Flip : Cue.Chime);
-            if (rarity != 4) return;
+            int rarity = Mathf.Clamp(view.Card.Rarity, Cards.Common, Cards.Legendary);
+            Sound(rarity <= Cards.Uncommon ? Cue.Flip : Cue.Chime);
+            if (rarity != Cards.Legendary) return;
             Sound(Cue.TickDone);
             Fx.Flash(_screenFlash, view.Color, 0.08f, 0.8f, true);
             return;
@@ -1376,9 +1376,9 @@ internal static class CardScreen {
 
             // Glow pulses on a chosen face-up Tier 2 card (twice as fast), on face-up Tier 7 cards
             // and on face-up rarity-4 reward cards.
-            bool doomed = view.Swapped && view.Chosen && view.Card.Tier == 2;
-            bool glowing = view.Pick > 0f || doomed || view.Swapped && view.Card.Tier == 7
-                || view.Swapped && view.Card.Tier < 0 && view.Card.Rarity == 4;
+            bool doomed = view.Swapped && view.Chosen && view.Card.Tier == Cards.Doomed;
+            bool glowing = view.Pick > 0f || doomed || view.Swapped && view.Card.Tier == Cards.Miracle
+                || view.Swapped && view.Card.Tier < 0 && view.Card.Rarity == Cards.Legendary;
             float pulse = full ? 0.5f + 0.5f * Mathf.Sin(now * (doomed ? 6f : 3f)) : 0.5f;
             // Example: fully lifted and nothing else gives 0.45 + 0.55 = 1.0, so the halo alphas
             // are 0.05, 0.1 and 0.2. A dropped card keeps 20%.
@@ -1391,7 +1391,7 @@ internal static class CardScreen {
             // Fades from 1 to 0 over 0.45s (adjusted by Seconds) after FlashAt. Squaring makes it
             // drop fast, and alpha tops out at 0.6. FlashAt starting at -10 means a new card does
             // not flash.
-            float flash = Fx.Mode == DradeBex.FxMode.Off ? 0f : Mathf.Clamp01(1f - (now - view.FlashAt) / Seconds(0.45f));
+            float flash = Fx.Mode == FxMode.Off ? 0f : Mathf.Clamp01(1f - (now - view.FlashAt) / Seconds(0.45f));
             var flashColor = Color.Lerp(view.Color, Color.white, 0.5f);
             view.Flash.color = new Color(flashColor.r, flashColor.g, flashColor.b, 0.6f * flash * flash);
             // Over 0.6s after ChosenAt the edges grow to 1.22× with ease-out while fading from
@@ -1485,7 +1485,7 @@ internal static class CardScreen {
             _chipBrackets.Hide();
             _chipBrackets.Attach(_chip, true);
         }
-        _chipX = appearing || Fx.Mode == DradeBex.FxMode.Off ? x : Mathf.Lerp(_chipX, x, Mathf.Clamp01(14f * Time.unscaledDeltaTime));
+        _chipX = appearing || Fx.Mode == FxMode.Off ? x : Mathf.Lerp(_chipX, x, Mathf.Clamp01(14f * Time.unscaledDeltaTime));
         _chipAt = hover;
         _chip.anchoredPosition = new Vector2(Mathf.Round(_chipX), -210f);
     }
@@ -1500,7 +1500,7 @@ internal static class CardScreen {
             every = 5.5f;
             strength = 0.03f;
         } else {
-            int rarity = Mathf.Clamp(view.Card.Rarity, 0, 4);
+            int rarity = Mathf.Clamp(view.Card.Rarity, Cards.Common, Cards.Legendary);
             every = ShineEvery[rarity];
             strength = ShineStrength[rarity];
         }
@@ -1520,13 +1520,13 @@ internal static class CardScreen {
         // Rarity 4 gets 10 sparks and rarity 3 gets 5; others and reduced modes get none. A
         // rarity-3 respawn in the first second after the face flash ticks.
         int rarity = view.Swapped && view.Card.Tier < 0 && Fx.Full ? view.Card.Rarity : -1;
-        int live = rarity == 4 ? 10 : rarity == 3 ? 5 : 0;
+        int live = rarity == Cards.Legendary ? 10 : rarity == Cards.Epic ? 5 : 0;
         var tint = Color.Lerp(view.Color, Color.white, 0.55f);
         for (int i = 0; i < view.Sparks.Length; i++) {
             var spark = view.Sparks[i];
             if (i < live && now - spark.Born >= spark.Life) {
                 Respawn(spark, now);
-                if (rarity == 3 && now - view.FlashAt < 1f) Sfx.Play(Cue.Tick, 0.25f, 1.2f);
+                if (rarity == Cards.Epic && now - view.FlashAt < 1f) Sfx.Play(Cue.Tick, 0.25f, 1.2f);
             }
             // Born can be ahead of now, so t is negative and the spark stays hidden until then.
             // Size and alpha follow sin(πt), and the spark turns 90° over its life.

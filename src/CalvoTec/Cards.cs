@@ -618,11 +618,11 @@ namespace CalvoTec
         {
             // Only Doomed entries the run can still stack and whose checks pass are candidates.
             List<DebuffInfo> pool = Pool(run, Doomed, null);
-            var card = new Card { Choice = "bailout" };
+            var card = new Card { Choice = Bailout.Take };
             // With no Doomed debuff left, the bailout card carries no debuff at all.
             if (pool.Count > 0) card.Debuff = pool[random.Next(pool.Count)].Id;
             // The fired card is always the second card, and this hand is not shuffled.
-            return new List<Card> { card, new Card { Choice = "fired" } };
+            return new List<Card> { card, new Card { Choice = Bailout.Fired } };
         }
 
         // Every enabled, available debuff within the given rank range that the card
@@ -675,7 +675,7 @@ namespace CalvoTec
             return string.Join(", ", parts);
         }
 
-        static int RollRarity(System.Random random)
+        static int RollRarity(Random random)
         {
             // Entries are read by rarity index.
             int[] weights = Settings.RarityWeights;
@@ -689,7 +689,7 @@ namespace CalvoTec
             // With weights 50, 30, 12, 6, 2 and a pick of 85, subtracting 50 then 30 leaves 5,
             // which is below 12, so the card is Rare.
             int pick = random.Next(total);
-            for (int r = 0; r < 4; r++)
+            for (int r = Common; r < Legendary; r++)
             {
                 if (pick < weights[r]) return r;
                 pick -= weights[r];

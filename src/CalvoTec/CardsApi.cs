@@ -92,7 +92,7 @@ namespace CalvoTec
                 Name = string.IsNullOrWhiteSpace(def.Name) ? def.Id.Trim() : def.Name.Trim(),
                 Description = def.Description ?? "",
                 Stat = (def.Stat ?? "").Trim().ToLowerInvariant(),
-                Tier = CardsCustom.ParseTier(def.Tier, 0),
+                Tier = CardsCustom.ParseTier(def.Tier, Cards.Normal),
                 MaxStacks = Mathf.Clamp(def.MaxStacks, 1, 5),
                 Percent = def.Percent,
                 Available = def.Available,
@@ -110,7 +110,7 @@ namespace CalvoTec
                 Id = def.Id.Trim(),
                 Name = string.IsNullOrWhiteSpace(def.Name) ? def.Id.Trim() : def.Name.Trim(),
                 Description = def.Description ?? "",
-                Tier = CardsCustom.ParseTier(def.Tier, 1),
+                Tier = CardsCustom.ParseTier(def.Tier, Cards.Cursed),
                 PluginGuid = def.PluginGuid, PluginName = def.PluginName,
                 Enemies = def.Enemies ?? Array.Empty<string>(),
                 Weathers = def.Weathers ?? Array.Empty<string>(),
@@ -132,7 +132,7 @@ namespace CalvoTec
             CardsCustom.AddApiBonus(new CardsCustom.CustomBonusEntry
             {
                 Id = id,
-                MinRarity = Mathf.Clamp(def.MinRarity, 0, 4),
+                MinRarity = Mathf.Clamp(def.MinRarity, Cards.Common, Cards.Legendary),
                 CanRoll = (run, card) => def.CanRoll == null || SafeBool(def.CanRoll),
                 RollAmount = (run, card, rng) => def.RollAmount == null ? 1 : SafeInt(() => def.RollAmount(card.Rarity, Cards.Quotas)),
                 TitleFor = bonus => def.Title != null ? def.Title(bonus.Amount) : id.ToUpperInvariant(),

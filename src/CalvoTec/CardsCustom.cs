@@ -342,7 +342,7 @@ static class CardsCustom
                                 Id = id.Trim(),
                                 Name = TryStr(item, "name") ?? id.Trim(),
                                 Description = TryStr(item, "description") ?? "Unlocks modded threats for the rest of the run.",
-                                Tier = ParseTier(TryStr(item, "tier"), 1),
+                                Tier = ParseTier(TryStr(item, "tier"), Cards.Cursed),
                                 PluginGuid = TryStr(item, "pluginGuid"),
                                 PluginName = TryStr(item, "pluginName"),
                                 Enemies = ReadStrArray(item, "enemies"),
@@ -387,7 +387,7 @@ static class CardsCustom
                                 Name = TryStr(item, "name") ?? id.Trim(),
                                 Description = TryStr(item, "description") ?? $"{stat} {(percent >= 0 ? "+" : "")}{percent:0}%.",
                                 Stat = stat.Trim().ToLowerInvariant(),
-                                Tier = ParseTier(TryStr(item, "tier"), percent >= 0 ? 0 : 3),
+                                Tier = ParseTier(TryStr(item, "tier"), percent >= 0 ? Cards.Normal : Cards.Blessed),
                                 MaxStacks = maxStacks,
                                 Percent = percent
                             };
@@ -406,7 +406,7 @@ static class CardsCustom
                 foreach (KeyValuePair<string, object> kv in custDelMap)
                 {
                     // Keys must be rarity numbers from 0 to 4; other keys are ignored.
-                    if (int.TryParse(kv.Key, out int rarity) && rarity >= 0 && rarity <= 4)
+                    if (int.TryParse(kv.Key, out int rarity) && rarity >= Cards.Common && rarity <= Cards.Legendary)
                     {
                         string[] names = ReadStrList(kv.Value);
                         // An empty list or a non-list value leaves any list set by an earlier file
@@ -434,14 +434,14 @@ static class CardsCustom
         if (string.IsNullOrWhiteSpace(name)) return fallback;
         switch (name.Trim().ToLowerInvariant())
         {
-            case "normal": return 0;
-            case "jinxed": return 5;
-            case "cursed": return 1;
-            case "hexed": return 4;
-            case "doomed": return 2;
-            case "lucky": return 6;
-            case "blessed": return 3;
-            case "miracle": return 7;
+            case "normal": return Cards.Normal;
+            case "jinxed": return Cards.Jinxed;
+            case "cursed": return Cards.Cursed;
+            case "hexed": return Cards.Hexed;
+            case "doomed": return Cards.Doomed;
+            case "lucky": return Cards.Lucky;
+            case "blessed": return Cards.Blessed;
+            case "miracle": return Cards.Miracle;
             default: return fallback;
         }
     }

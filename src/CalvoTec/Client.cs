@@ -67,10 +67,10 @@ static class Client
         StartOfRound round = StartOfRound.Instance;
         // Returning true lets the original lever animation run, which happens outside the ship
         // phase or when Step is 0.
-        if (round == null || !round.inShipPhase || Run.Step == 0) return true;
+        if (round == null || !round.inShipPhase || Run.Step == Steps.None) return true;
         // Step 3 is the missed-deadline choice, and any other nonzero Step is the quota card pick.
         // The tip text depends on whether this is a vote and whether this machine is the host.
-        if (Run.Step == 3)
+        if (Run.Step == Steps.Bailout)
             HUDManager.Instance.DisplayTip("DEADLINE MISSED", Run.Vote ? "Vote on the bailout first." : Host.IsHost ? "Choose the bailout or the firing first." : "The host is choosing the bailout or the firing.");
         else
             HUDManager.Instance.DisplayTip("QUOTA CARDS", Run.Vote ? "Vote on the quota cards first." : Host.IsHost ? "Pick the quota cards first." : "The host is picking the quota cards.");

@@ -29,5 +29,5 @@ static class CompatibilityLink
     // NoInlining keeps the Lobby Compatibility types out of the caller's frame entirely.
     [MethodImpl(MethodImplOptions.NoInlining)]
     static void RegisterPlugin()
-        => LobbyCompatibility.Features.PluginHelper.RegisterPlugin("calvotec", new Version("2.0.0"), LobbyCompatibility.Enums.CompatibilityLevel.Everyone, LobbyCompatibility.Enums.VersionStrictness.Minor);
+        => LobbyCompatibility.Features.PluginHelper.RegisterPlugin(Plugin.Guid, new Version(Plugin.Version), LobbyCompatibility.Enums.CompatibilityLevel.Everyone, LobbyCompatibility.Enums.VersionStrictness.Minor);
 }

@@ -29,7 +29,7 @@ namespace CalvoTec
         /// </summary>
         internal static float VoteLength(int step)
         {
-            return step == 2 ? Settings.MysteryVoteSeconds : Settings.RewardVoteSeconds;
+            return step == Steps.Mystery ? Settings.MysteryVoteSeconds : Settings.RewardVoteSeconds;
         }
 
         internal static bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
@@ -51,10 +51,10 @@ namespace CalvoTec
             run.Hover = -1;
             GiveStartingRerolls(run);
             // Reopens a vote left open in the save, with a 7 second grace.
-            if (run.Step != 0)
+            if (run.Step != Steps.None)
                 StartVote(run, 7f);
             // While the host is alone with no votes, Tick keeps pushing a resumed vote's end back.
-            _waitForCrew = run.Step != 0 && run.Vote;
+            _waitForCrew = run.Step != Steps.None && run.Vote;
             Client.Run = run;
             Plugin.Log.LogInfo(string.Format("Run: {0} moons opened by cards, {1} debuffs, step {2}", run.Opened.Count, run.Debuffs.Count, run.Step));
             Changed();
@@ -65,23 +65,23 @@ namespace CalvoTec
         private static void QuotaMet()
         {
             if (IsHost && !Challenge)
-                Deal(1);
+                Deal(Steps.Reward);
         }
 
         internal static void Deal(int step)
         {
             RunState run = Client.Run;
             run.Step = step;
-            run.Offers = step == 3 ? Cards.DealBailout(run, Dice)
-                       : step == 1 ? Cards.DealRewards(run, Dice)
+            run.Offers = step == Steps.Bailout ? Cards.DealBailout(run, Dice)
+                       : step == Steps.Reward ? Cards.DealRewards(run, Dice)
                        : Cards.DealMystery(run, Dice);
             run.Hover = -1;
             run.Dealt++;
             // Reward votes get 7 extra seconds and others get 1, so a reward vote ends 37 seconds
             // after dealing.
-            StartVote(run, step == 1 ? 7f : 1f);
+            StartVote(run, step == Steps.Reward ? 7f : 1f);
 
-            string kind = step == 3 ? "deadline" : step == 1 ? "reward" : "mystery";
+            string kind = step == Steps.Bailout ? "deadline" : step == Steps.Reward ? "reward" : "mystery";
             Plugin.Log.LogInfo("Cards: dealt " + kind + " cards: " + Describe(run.Offers));
             Changed();
         }
@@ -92,7 +92,7 @@ namespace CalvoTec
         internal static void Reroll()
         {
             RunState run = Client.Run;
-            if (!IsHost || run.Step != 1 || run.Rerolls <= 0)
+            if (!IsHost || run.Step != Steps.Reward || run.Rerolls <= 0)
                 return;
             run.Rerolls--;
             // The fresh hand is as big as the open one: owe again the extra picks it held.
@@ -100,7 +100,7 @@ namespace CalvoTec
             run.Offers = Cards.DealRewards(run, Dice);
             run.Hover = -1;
             run.Picked = -1;
-            run.PickedStep = 0;
+            run.PickedStep = Steps.None;
             run.Dealt++;
             StartVote(run, 7f);
             Plugin.Log.LogInfo("Cards: rerolled the reward cards (" + run.Rerolls + " left): " + Describe(run.Offers));
@@ -119,7 +119,7 @@ namespace CalvoTec
         internal static void SetHover(int index)
         {
             RunState run = Client.Run;
-            if (!IsHost || run.Step == 0 || run.Hover == index)
+            if (!IsHost || run.Step == Steps.None || run.Hover == index)
                 return;
             run.Hover = index;
             Broadcast();
@@ -128,14 +128,14 @@ namespace CalvoTec
         internal static void Pick(int index)
         {
             RunState run = Client.Run;
-            if (!IsHost || run.Step == 0 || index < 0 || index >= run.Offers.Count)
+            if (!IsHost || run.Step == Steps.None || index < 0 || index >= run.Offers.Count)
                 return;
 
             Card card = run.Offers[index];
             int step = run.Step;
             // On a deadline, only the bailout card counts as a bailout. Any other pick is a
             // firing.
-            bool bailout = step == 3 && card.Choice == "bailout";
+            bool bailout = step == Steps.Bailout && card.Choice == Bailout.Take;
             run.PickedFrom = run.Offers;
             run.Picked = index;
             run.PickedStep = step;
@@ -149,34 +149,34 @@ namespace CalvoTec
             if (blessing != null)
                 titles.Insert(0, blessing.Name);
 
-            RpgLink.Log(step == 3
+            RpgLink.Log(step == Steps.Bailout
                 ? (bailout ? "Deadline missed: the crew took the bailout" + debuffText : "Deadline missed: the crew took the firing")
                 : card.Tier >= 0
                     ? "Quota card: " + Cards.TierNames[card.Tier].ToLowerInvariant() + " mystery card" + debuffText
                     : "Quota card: " + string.Join(", ", titles));
 
             // A bailout carries debuffs, so it is applied like a mystery card.
-            if (step == 1)
+            if (step == Steps.Reward)
                 Effects.Reward(run, card);
-            else if (step == 2 || bailout)
+            else if (step == Steps.Mystery || bailout)
                 Effects.Mystery(run, card);
 
-            if (step == 3)
+            if (step == Steps.Bailout)
                 run.BailoutUsed = true;
 
             // A reward pick leads straight into a mystery vote, which ends 2.5 + 15 = 17.5 seconds
             // later.
-            if (step == 1 && Settings.MysteryCards)
+            if (step == Steps.Reward && Settings.MysteryCards)
             {
                 run.Offers = Cards.DealMystery(run, Dice);
-                run.Step = 2;
+                run.Step = Steps.Mystery;
                 run.Dealt++;
                 StartVote(run, 2.5f);
             }
             else
             {
                 run.Offers = new List<Card>();
-                run.Step = 0;
+                run.Step = Steps.None;
                 run.Vote = false;
             }
 
@@ -188,7 +188,7 @@ namespace CalvoTec
                 Bailout.Grant();
                 return;
             }
-            if (step == 3)
+            if (step == Steps.Bailout)
                 Bailout.Fire();
         }
 
@@ -203,7 +203,7 @@ namespace CalvoTec
         internal static void Vote(ulong client, int card)
         {
             RunState run = Client.Run;
-            if (!IsHost || run.Step == 0 || !run.Vote || card < 0 || card >= run.Offers.Count || !InGame(client))
+            if (!IsHost || run.Step == Steps.None || !run.Vote || card < 0 || card >= run.Offers.Count || !InGame(client))
                 return;
             // A repeat vote for the same card changes nothing and sends nothing. A new card
             // replaces the client's earlier vote.
@@ -257,7 +257,7 @@ namespace CalvoTec
         private static void Resolve()
         {
             RunState run = Client.Run;
-            if (run.Step == 0)
+            if (run.Step == Steps.None)
                 return;
 
             // Votes from players who left are dropped before counting.
@@ -281,7 +281,7 @@ namespace CalvoTec
             }
 
             // Ties are broken at random. A deadline vote with no votes at all picks card 0.
-            int chosen = run.Step == 3 && most == 0 ? 0 : leaders[Dice.Next(leaders.Count)];
+            int chosen = run.Step == Steps.Bailout && most == 0 ? 0 : leaders[Dice.Next(leaders.Count)];
             Plugin.Log.LogInfo(string.Format("Cards: the vote picked card {0} with {1} of {2} votes", chosen + 1, most, run.Votes.Count));
             Pick(chosen);
         }
@@ -336,7 +336,7 @@ namespace CalvoTec
         internal static void Tick()
         {
             float now = Time.realtimeSinceStartup;
-            if (IsHost && Client.Run.Step != 0 && Client.Run.Vote)
+            if (IsHost && Client.Run.Step != Steps.None && Client.Run.Vote)
             {
                 if (_waitForCrew)
                 {
@@ -441,9 +441,9 @@ namespace CalvoTec
 
         private static string Describe(Card card)
         {
-            if (card.Choice == "bailout")
+            if (card.Choice == Bailout.Take)
                 return "bailout with " + (card.Debuff ?? "no debuff");
-            if (card.Choice == "fired")
+            if (card.Choice == Bailout.Fired)
                 return "firing";
             if (card.Tier >= 0)
                 return Cards.TierNames[card.Tier] + " " + (card.Debuff == null ? "blank" : string.Join("+", card.AllDebuffs()));

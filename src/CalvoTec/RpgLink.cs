@@ -119,7 +119,7 @@ internal static class RpgLink
     private static void AddGates()
     {
         // BaconRPG is reported busy whenever the run's Step is not 0.
-        BaconRPG.RpgApi.AddBusyGate(() => Client.Run.Step != 0);
+        BaconRPG.RpgApi.AddBusyGate(() => Client.Run.Step != Steps.None);
         BaconRPG.RpgApi.AddScanFactor(() => Effects.ScanFactor);
     }
 

@@ -156,7 +156,7 @@ internal static class Store
         HarmonyMethod replacement = new HarmonyMethod(typeof(Store), nameof(FormatterPage))
         {
             priority = 801,
-            before = new[] { "baconterminal" },
+            before = new[] { TerminalLink.Guid },
         };
         foreach (string type in new[] { "TerminalFormatter.Nodes.Store", "TerminalFormatter.Nodes.Buy" })
         {
@@ -258,7 +258,7 @@ internal static class Store
         // counts[i] lines up with names[i]. Counts past the fourth are ignored, so {2, 0, 1}
         // orders two shovels and one pro flashlight.
         string[] names = { "Shovel", "Flashlight", "ProFlashlight", "WalkieTalkie" };
-        System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
+        List<string> list = new List<string>();
         for (int i = 0; i < names.Length && i < counts.Length; i++)
         {
             // Zero or negative counts add nothing.
@@ -334,8 +334,8 @@ internal static class Store
     /// </summary>
     internal static string PickShipGear(int rarity, System.Random random)
     {
-        System.Collections.Generic.List<string> pool = new System.Collections.Generic.List<string>();
-        if (rarity >= 2)
+        List<string> pool = new List<string>();
+        if (rarity >= Cards.Rare)
         {
             foreach (string upgrade in ShipUpgrades)
             {
@@ -345,7 +345,7 @@ internal static class Store
         Terminal terminal = Terminal;
         if (terminal != null && terminal.buyableItemsList != null)
         {
-            foreach (string gear in rarity >= 3 ? HighGear : MidGear)
+            foreach (string gear in rarity >= Cards.Epic ? HighGear : MidGear)
             {
                 if (FindBuyableItem(terminal, gear) >= 0) { pool.Add(gear); }
             }
@@ -433,7 +433,7 @@ internal static class Store
     {
         StartOfRound round = StartOfRound.Instance;
         if (round == null || round.unlockablesList == null || round.unlockablesList.unlockables == null) { return -1; }
-        System.Collections.Generic.List<UnlockableItem> list = round.unlockablesList.unlockables;
+        List<UnlockableItem> list = round.unlockablesList.unlockables;
         for (int i = 0; i < list.Count; i++)
         {
             UnlockableItem u = list[i];

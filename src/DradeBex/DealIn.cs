@@ -27,7 +27,7 @@ internal class DealIn : MonoBehaviour
             }
             if (Fx.Mode == FxMode.Reduced)
             {
-                Duration = Mathf.Min(Duration, 0.12f);
+                Duration = Mathf.Min(Duration, Fx.ReducedSeconds);
                 Delay *= 0.25f;
             }
             _start = Time.unscaledTime + Delay;
