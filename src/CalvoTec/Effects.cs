@@ -510,8 +510,6 @@ namespace CalvoTec
             }
             // With no stacks and a factor within half a percent of 1, no line is added.
             if (worst < 0 && !buffed && Mathf.Abs(factor - 1f) < 0.005f) return;
-            if (worst < 0 && !buffed)
-                buffed = true;     // factor moved by a custom stat or another single-source effect
             // Example: 1.3 gives +30%; 0.7225 gives -27.75, which rounds to -28%.
             var percent = Mathf.RoundToInt((factor - 1f) * 100f);
             // With no debuff tier found, the line uses Good, including factors moved only by
