@@ -87,13 +87,13 @@ internal static class WeatherLink
         // anything.
         var keepChance = Mathf.Clamp01(1f - 1f / factor);
         // Seeding from the round's map seed makes the rolls repeat whenever the same seed is used.
-        var tries = new System.Random(__instance.randomMapSeed + 8473);
+        var dice = new System.Random(__instance.randomMapSeed + 8473);
         foreach (var level in levels)
         {
             if (level == null || level.currentWeather != LevelWeatherType.None) continue;
             // Moons that have neither time nor enemies and scrap are skipped.
             if (!level.planetHasTime && !level.spawnEnemiesAndScrap) continue;
-            if (tries.NextDouble() >= keepChance) continue;                          // rolled calm: stays clear
+            if (dice.NextDouble() >= keepChance) continue;                          // rolled calm: stays clear
 
             var candidates = new List<LevelWeatherType>();
             if (level.randomWeathers != null && level.randomWeathers.Length > 0)
@@ -106,7 +106,7 @@ internal static class WeatherLink
 
             // One draw picks evenly among the moon's own non-None weathers, or from the vanilla
             // list if there are none. A weather listed twice on the moon is twice as likely.
-            level.currentWeather = candidates[tries.Next(candidates.Count)];
+            level.currentWeather = candidates[dice.Next(candidates.Count)];
         }
     }
 
